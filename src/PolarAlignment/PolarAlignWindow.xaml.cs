@@ -1,0 +1,54 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace EvmeVo.PolarAlignment
+{
+    public partial class PolarAlignWindow : Window
+    {
+        /// <summary>
+        /// The string resource dictionary is merged before InitializeComponent so that resource
+        /// lookups made while the XAML loads can find the localized strings.
+        /// </summary>
+        public PolarAlignWindow()
+        {
+            // 一番最初にリソースをマージ、読み替える
+            var twoWordLang = System.Globalization.
+                CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
+            // Only Japanese gets its own dictionary. Every other culture falls back to English, so
+            // only StringResource.ja.xaml and StringResource.en.xaml need to exist.
+            switch (twoWordLang)
+            {
+                case "ja":
+                    twoWordLang = "ja";
+                    break;
+                default:
+                    twoWordLang = "en";
+                    break;
+            }
+            var dic = new ResourceDictionary
+            {
+                Source = new Uri(
+                    "Resources/StringResource." + twoWordLang + ".xaml",
+                    UriKind.Relative
+                )
+            };
+            this.Resources.MergedDictionaries.Add(dic);
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// 極軸合わせを止めて、Windowを非表示にする
+        /// </summary>
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            // Closing is cancelled and the window is only hidden, so the same instance and its
+            // view model can be shown again. Polar alignment is stopped first so it does not keep
+            // running behind a hidden window.
+            var viewModel = (PolarAlignViewModel)DataContext;
+            viewModel.StopPolarAlign();
+            e.Cancel             = true;
+            this.Visibility = Visibility.Hidden;
+        }
+    }
+}
