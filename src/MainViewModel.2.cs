@@ -1,6 +1,3 @@
-using AltoDesigns.ASCOM;
-using ASCOM.DeviceInterface;
-using ASCOM.OutOfProcessVideoCapture;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using OpenCvSharp;

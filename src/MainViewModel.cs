@@ -1,6 +1,3 @@
-using AltoDesigns.ASCOM;
-using ASCOM.DeviceInterface;
-using ASCOM.OutOfProcessVideoCapture;
 using CommunityToolkit.Mvvm.Input;
 using OpenCvSharp;
 using OpenCvSharp.WpfExtensions;
@@ -1354,7 +1351,7 @@ namespace EvmeVo
             CancellationToken _cancellationToken = _cancellationTokenSource.Token;
 
             var dialog = new ProgressDialog();
-            dialog.DataContext = new g<string>((string)_stringDictionary["Description_DarkFrameTaking"]);
+            dialog.DataContext = new Ref<string>((string)_stringDictionary["Description_DarkFrameTaking"]);
             var canceled = DialogHost.Show(dialog);
 
 

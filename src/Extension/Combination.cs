@@ -10,7 +10,7 @@ namespace EvmeVo.Extension
         /// comes only from those after the current one, so {a,b,c} with k=2 yields ab, ac, bc. With
         /// repetition, every element is allowed at every position, so the result has n^k arrays.
         /// </summary>
-        public static IEnumerable<T[]> Enumerate<T>(IEnumerable<T> items, int k, bool withRepetition)
+        public static IEnumerable<T[]> Enumerate<T>(this IEnumerable<T> items, int k, bool withRepetition = false)
         {
             if (k == 1)
             {

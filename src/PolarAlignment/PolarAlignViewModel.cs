@@ -20,6 +20,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using EvmeVo.CanvasItem;
 using EvmeVo.DataType;
+using EvmeVo.Dialog;
 using EvmeVo.Camera;
 using EvmeVo.Extension;
 using EvmeVo.Properties;

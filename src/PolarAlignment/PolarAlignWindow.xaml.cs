@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace EvmeVo.PolarAlignment
 {
@@ -49,6 +50,23 @@ namespace EvmeVo.PolarAlignment
             viewModel.StopPolarAlign();
             e.Cancel             = true;
             this.Visibility = Visibility.Hidden;
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e) => ((PolarAlignViewModel)DataContext).WindowLoadedCommand.Execute(null);
+
+        private void Window_Closed(object sender, EventArgs e) => ((PolarAlignViewModel)DataContext).WindowClosedCommand.Execute(null);
+
+        // The message queue is a field of the view model, so it is handed to the Snackbar here.
+        private void Window_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e) =>
+            InfoSnackbar.MessageQueue = ((PolarAlignViewModel)e.NewValue).InfoMessageQueue;
+
+        /// <summary>
+        /// Enter or leaving a latitude or longitude box runs the command that its row holds in Tag.
+        /// </summary>
+        private void Location_Commit(object sender, RoutedEventArgs e)
+        {
+            if (e is KeyEventArgs key && key.Key != Key.Enter) return;
+            ((ICommand)((FrameworkElement)((FrameworkElement)sender).Parent).Tag).Execute(null);
         }
     }
 }

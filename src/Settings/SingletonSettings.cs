@@ -1,7 +1,6 @@
 using MaterialDesignThemes.Wpf;
 using System.Security.Permissions;
 using EvmeVo.Properties;
-using EvmeVo.Interface;
 
 namespace EvmeVo.Settings;
 

@@ -5,6 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using Point = OpenCvSharp.Point;
+using Rect = OpenCvSharp.Rect;
+using Size = OpenCvSharp.Size;
 
 namespace EvmeVo.Util
 {
@@ -41,7 +44,7 @@ namespace EvmeVo.Util
             using Mat srcGray = new Mat();
             // The BayerRG2GRAY conversion expects a single-channel mosaic. A source already in
             // colour would not convert as intended.
-            src.CvtColor(srcGray, ColorConversionCodes.BayerRG2GRAY);
+            Cv2.CvtColor(src, srcGray, ColorConversionCodes.BayerRG2GRAY);
 
             // The rect must lie inside the grayscale image, or CroppedBitmap throws.
             CroppedBitmap trimMat = new(srcGray.ToBitmapSource(), rect);
@@ -62,12 +65,12 @@ namespace EvmeVo.Util
             using (Mat grayMat = new Mat())
             using (Mat maskMat = new Mat())
             {
-                src.CvtColor(dist, ColorConversionCodes.BayerRG2GRAY);
+                Cv2.CvtColor(src, dist, ColorConversionCodes.BayerRG2GRAY);
                 // Blurring before the Triangle threshold merges noise speckles, so each star
                 // yields one blob. The Triangle method picks its own cutoff, so the 0 passed here
                 // is ignored.
-                dist.GaussianBlur(grayMat, new Size(5, 5), 3, 0, BorderTypes.Reflect101);
-                grayMat.Threshold(maskMat, 0, 255, ThresholdTypes.Triangle);
+                Cv2.GaussianBlur(dist, grayMat, new Size(5, 5), 3, 0, BorderTypes.Reflect101);
+                Cv2.Threshold(grayMat, maskMat, 0, 255, ThresholdTypes.Triangle);
 
                 Cv2.FindContours(maskMat, out Point[][] contours, out HierarchyIndex[] _, RetrievalModes.List, ContourApproximationModes.ApproxSimple);
 

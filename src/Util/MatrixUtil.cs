@@ -128,7 +128,7 @@ namespace EvmeVo.Util
 
         private static DenseMatrix FlipMatrixY()
         {
-            return DenseMatrix.OfArray(new[,]
+            return DenseMatrix.OfArray(new double[,]
             {
                 { 1, 0, 0 },
                 { 0, -1, 0 },

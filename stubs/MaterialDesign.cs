@@ -1,0 +1,144 @@
+// Plain stand-in for MaterialDesignThemes.Wpf, which the package registry here does not serve.
+// Only the members the program calls, plus a Snackbar control to show the queued messages.
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+
+namespace MaterialDesignThemes.Wpf
+{
+    public enum PackIconKind
+    {
+        PlayCircleOutline,
+        PauseCircleOutline
+    }
+
+    public enum BaseTheme
+    {
+        Light,
+        Dark
+    }
+
+    /// <summary>
+    /// Messages for a Snackbar. Enqueue and Clear may be called from any thread.
+    /// </summary>
+    public class SnackbarMessageQueue
+    {
+        internal event Action<object> MessageChanged;
+
+        public void Enqueue(object content) => MessageChanged?.Invoke(content);
+
+        public void Clear() => MessageChanged?.Invoke(null);
+    }
+
+    /// <summary>
+    /// Shows the newest message of its queue for a few seconds.
+    /// </summary>
+    public class Snackbar : Border
+    {
+        public static readonly DependencyProperty MessageQueueProperty = DependencyProperty.Register(
+            nameof(MessageQueue), typeof(SnackbarMessageQueue), typeof(Snackbar),
+            new PropertyMetadata(null, (d, e) => ((Snackbar)d).Attach((SnackbarMessageQueue)e.OldValue, (SnackbarMessageQueue)e.NewValue)));
+
+        private readonly TextBlock _text = new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap };
+        private readonly DispatcherTimer _hideTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+
+        public Snackbar()
+        {
+            Child = _text;
+            Background = new SolidColorBrush(Color.FromRgb(50, 50, 50));
+            Padding = new Thickness(16, 8, 16, 8);
+            CornerRadius = new CornerRadius(4);
+            Visibility = Visibility.Collapsed;
+            _hideTimer.Tick += (s, e) => Show(null);
+        }
+
+        public SnackbarMessageQueue MessageQueue
+        {
+            get => (SnackbarMessageQueue)GetValue(MessageQueueProperty);
+            set => SetValue(MessageQueueProperty, value);
+        }
+
+        private void Attach(SnackbarMessageQueue oldQueue, SnackbarMessageQueue newQueue)
+        {
+            if (oldQueue != null) oldQueue.MessageChanged -= OnMessageChanged;
+            if (newQueue != null) newQueue.MessageChanged += OnMessageChanged;
+        }
+
+        private void OnMessageChanged(object content) => Dispatcher.BeginInvoke(new Action(() => Show(content)));
+
+        private void Show(object content)
+        {
+            _hideTimer.Stop();
+            _text.Text = content?.ToString();
+            Visibility = content == null ? Visibility.Collapsed : Visibility.Visible;
+            if (content != null) _hideTimer.Start();
+        }
+    }
+
+    /// <summary>
+    /// Shows dialog content in a small window owned by the active window.
+    /// </summary>
+    public static class DialogHost
+    {
+        public static readonly RoutedCommand CloseDialogCommand = new RoutedCommand(nameof(CloseDialogCommand), typeof(DialogHost));
+
+        public static Task<object> Show(object content)
+        {
+            var result = new TaskCompletionSource<object>();
+            var windows = Application.Current.Windows.OfType<Window>();
+            var window = new Window
+            {
+                Content = content,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Owner = windows.FirstOrDefault(w => w.IsActive) ?? Application.Current.MainWindow
+            };
+            window.SetResourceReference(Control.BackgroundProperty, "BackgroundBrush");
+            window.SetResourceReference(Control.ForegroundProperty, "ForegroundBrush");
+            window.CommandBindings.Add(new CommandBinding(CloseDialogCommand, (s, e) =>
+            {
+                result.TrySetResult(e.Parameter);
+                window.Close();
+            }));
+            window.Closed += (s, e) => result.TrySetResult(null);
+            window.Show();
+            return result.Task;
+        }
+    }
+
+    public class Theme
+    {
+        public BaseTheme BaseTheme { get; private set; }
+
+        public Theme(BaseTheme baseTheme) => BaseTheme = baseTheme;
+
+        public void SetBaseTheme(BaseTheme baseTheme) => BaseTheme = baseTheme;
+    }
+
+    /// <summary>
+    /// Switches the application's "BackgroundBrush" and "ForegroundBrush" resources.
+    /// </summary>
+    public class PaletteHelper
+    {
+        public Theme GetTheme()
+        {
+            var background = Application.Current.Resources["BackgroundBrush"] as SolidColorBrush;
+            var isLight = background != null && background.Color.R > 127;
+            return new Theme(isLight ? BaseTheme.Light : BaseTheme.Dark);
+        }
+
+        public void SetTheme(Theme theme)
+        {
+            var isLight = theme.BaseTheme == BaseTheme.Light;
+            var resources = Application.Current.Resources;
+            resources["BackgroundBrush"] = new SolidColorBrush(isLight ? Color.FromRgb(250, 250, 250) : Color.FromRgb(48, 48, 48));
+            resources["ForegroundBrush"] = new SolidColorBrush(isLight ? Color.FromRgb(33, 33, 33) : Color.FromRgb(238, 238, 238));
+        }
+    }
+}
