@@ -487,6 +487,7 @@ namespace EvmeVo
             _camera = new TouptekCam();
             // The frame callback is assigned before Connect, so the first frames reach SyncImage.
             _camera.GetImageAction = this.SyncImage;
+            _camera.DisconnectedAction = this.Disconnect;
             this.Connect();
             this._watcher.StartWatcher(this.DeviceInsertedEvent, this.DeviceRemovedEvent);
 

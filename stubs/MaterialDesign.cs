@@ -108,6 +108,8 @@ namespace MaterialDesignThemes.Wpf
             }));
             window.Closed += (s, e) => result.TrySetResult(null);
             window.Show();
+            // The buttons ask again whether CloseDialogCommand can run, now that the window handles it.
+            CommandManager.InvalidateRequerySuggested();
             return result.Task;
         }
     }

@@ -1,12 +1,13 @@
 // Stand-in for OxyPlot.Wpf, which the package registry here does not serve.
-// A PlotView that renders its model with OxyPlot.SkiaSharp's PngExporter and shows the picture;
-// no pan, zoom or tracker.
+// A PlotView that renders its model with OxyPlot.SkiaSharp and shows the picture; no pan, zoom
+// or tracker.
 using System;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using OxyPlot.SkiaSharp;
+using SkiaSharp;
 
 namespace OxyPlot.Wpf
 {
@@ -19,7 +20,7 @@ namespace OxyPlot.Wpf
         public static readonly DependencyProperty ControllerProperty = DependencyProperty.Register(
             nameof(Controller), typeof(IPlotController), typeof(PlotView));
 
-        private readonly Image _image = new Image { Stretch = System.Windows.Media.Stretch.None };
+        private readonly Image _image = new Image { Stretch = Stretch.None };
 
         public PlotView()
         {
@@ -55,24 +56,31 @@ namespace OxyPlot.Wpf
         }
 
         /// <summary>
-        /// Called from any thread; renders on the dispatcher at the control's size.
+        /// Called from any thread. As OxyPlot's own views do, the data is read here, on the thread
+        /// that changes it; the picture is drawn on the dispatcher at the control's size.
         /// </summary>
         public void InvalidatePlot(bool updateData = true)
         {
-            Dispatcher.BeginInvoke(new Action(() =>
+            var model = Model;
+            if (model == null) return;
+            lock (model.SyncRoot) ((IPlotModel)model).Update(updateData);
+            Dispatcher.BeginInvoke(new Action(Render));
+        }
+
+        private void Render()
+        {
+            var model = Model;
+            int width = (int)ActualWidth, height = (int)ActualHeight;
+            if (model == null || width < 1 || height < 1) return;
+            using var bitmap = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul));
+            using (var canvas = new SKCanvas(bitmap))
+            using (var context = new SkiaRenderContext { SkCanvas = canvas, RenderTarget = RenderTarget.Screen })
             {
-                var model = Model;
-                if (model == null || ActualWidth < 1 || ActualHeight < 1) return;
-                using var stream = new MemoryStream();
-                new PngExporter { Width = (int)ActualWidth, Height = (int)ActualHeight }.Export(model, stream);
-                stream.Position = 0;
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.StreamSource = stream;
-                bitmap.EndInit();
-                _image.Source = bitmap;
-            }));
+                canvas.Clear(SKColors.Transparent);
+                lock (model.SyncRoot) ((IPlotModel)model).Render(context, new OxyRect(0, 0, width, height));
+            }
+            _image.Source = BitmapSource.Create(width, height, 96, 96, PixelFormats.Pbgra32, null,
+                bitmap.GetPixels(), bitmap.ByteCount, bitmap.RowBytes);
         }
 
         public void HideTracker() { }

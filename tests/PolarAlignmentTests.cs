@@ -52,7 +52,6 @@ namespace Autoguider.Tests
             var solved = new PlateSolve(160, 3.75).PolarPlateSolve(image, CancellationToken.None);
 
             Assert.False(solved.IsNaN());
-            Assert.Equal(89, solved.Declination / Deg, 1);
             Assert.InRange(Math.Abs(solved.RightAscension / Deg - 40) * Math.Cos(89 * Deg), 0, 0.03);
             Assert.InRange(Math.Abs(solved.Declination / Deg - 89), 0, 0.03);
         }

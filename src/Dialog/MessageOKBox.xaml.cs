@@ -1,11 +1,13 @@
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
 using MaterialDesignThemes.Wpf;
 
 namespace EvmeVo.Dialog
 {
     /// <summary>
-    /// A message with OK only; the task's result is "OK".
+    /// A message with OK, or with OK and Cancel; the task's result is "OK" or "Cancel", null when
+    /// the window is closed by its frame.
     /// </summary>
     public partial class MessageOKBox : UserControl
     {
@@ -14,12 +16,23 @@ namespace EvmeVo.Dialog
             InitializeComponent();
         }
 
-        public static Task<object> Show(string message, string title)
+        public static Task<object> Show(string message, string title) => Show(message, title, false);
+
+        internal static Task<object> Show(string message, string title, bool withCancel)
         {
             var box = new MessageOKBox();
             box.TitleText.Text = title;
             box.MessageText.Text = message;
+            box.CancelButton.Visibility = withCancel ? Visibility.Visible : Visibility.Collapsed;
             return DialogHost.Show(box);
         }
+    }
+
+    /// <summary>
+    /// A question with OK and Cancel.
+    /// </summary>
+    public static class MessageOKCancelBox
+    {
+        public static Task<object> Show(string message, string title) => MessageOKBox.Show(message, title, true);
     }
 }
