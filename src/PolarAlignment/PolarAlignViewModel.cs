@@ -230,9 +230,9 @@ namespace EvmeVo.PolarAlignment
 
         void SetLongitudeDegree(double longitude)
         {
-            var longitudeHour = (float)Math.Floor(longitude);
-            var longitudeMinute = (float)Math.Floor((longitude - longitudeHour) * 60.0);
-            var longitudeSecond = (float)Math.Floor(((longitude - longitudeHour) * 60.0 - longitudeMinute) * 60.0);
+            var longitudeHour = (float)Math.Truncate(longitude);
+            var longitudeMinute = (float)Math.Floor(Math.Abs(longitude - longitudeHour) * 60.0);
+            var longitudeSecond = (float)Math.Floor((Math.Abs(longitude - longitudeHour) * 60.0 - longitudeMinute) * 60.0);
             LongitudeHourStr.Value = longitudeHour.ToString();
             LongitudeMinuteStr.Value = longitudeMinute.ToString();
             LongitudeSecondStr.Value = longitudeSecond.ToString();
@@ -240,10 +240,11 @@ namespace EvmeVo.PolarAlignment
 
         void SetLatitudeDegree(double latitude)
         {
-            // Splits decimal degrees into whole parts, for example 35.5 gives 35, 30 and 0.
-            var latitudeHour = (int)Math.Floor(latitude);
-            var latitudeMinute = (float)Math.Floor((latitude - latitudeHour) * 60.0);
-            var latitudeSecond = (float)Math.Floor(((latitude - latitudeHour) * 60.0 - latitudeMinute) * 60.0);
+            // Splits decimal degrees into whole parts, for example 35.5 gives 35, 30 and 0 and -35.5
+            // gives -35, 30 and 0: the sign stays on the degrees, as ChangedLatitude reads them back.
+            var latitudeHour = (int)Math.Truncate(latitude);
+            var latitudeMinute = (float)Math.Floor(Math.Abs(latitude - latitudeHour) * 60.0);
+            var latitudeSecond = (float)Math.Floor((Math.Abs(latitude - latitudeHour) * 60.0 - latitudeMinute) * 60.0);
             LatitudeHourStr.Value = latitudeHour.ToString();
             LatitudeMinuteStr.Value = latitudeMinute.ToString();
             LatitudeSecondStr.Value = latitudeSecond.ToString();
