@@ -22,6 +22,10 @@ namespace OxyPlot.Wpf
 
         private readonly Image _image = new Image { Stretch = Stretch.None };
 
+        // The model as a plain field too: InvalidatePlot comes from other threads, which may not
+        // read a dependency property.
+        private PlotModel _model;
+
         public PlotView()
         {
             Content = _image;
@@ -40,9 +44,9 @@ namespace OxyPlot.Wpf
             set => SetValue(ControllerProperty, value);
         }
 
-        public PlotModel ActualModel => Model;
+        public PlotModel ActualModel => _model;
 
-        Model IView.ActualModel => Model;
+        Model IView.ActualModel => _model;
 
         public IController ActualController => Controller;
 
@@ -52,6 +56,7 @@ namespace OxyPlot.Wpf
         {
             ((IPlotModel)oldModel)?.AttachPlotView(null);
             ((IPlotModel)newModel)?.AttachPlotView(this);
+            _model = newModel;
             InvalidatePlot(true);
         }
 
@@ -61,7 +66,7 @@ namespace OxyPlot.Wpf
         /// </summary>
         public void InvalidatePlot(bool updateData = true)
         {
-            var model = Model;
+            var model = _model;
             if (model == null) return;
             lock (model.SyncRoot) ((IPlotModel)model).Update(updateData);
             Dispatcher.BeginInvoke(new Action(Render));
@@ -69,7 +74,7 @@ namespace OxyPlot.Wpf
 
         private void Render()
         {
-            var model = Model;
+            var model = _model;
             int width = (int)ActualWidth, height = (int)ActualHeight;
             if (model == null || width < 1 || height < 1) return;
             using var bitmap = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul));
