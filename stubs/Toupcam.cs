@@ -47,7 +47,6 @@ public class Toupcam
     private readonly Random _random = new Random();
     private byte[] _frame = new byte[Width * Height];
     private DelegateEventCallback _callback;
-    private Thread _thread;
     private volatile bool _running;
     private volatile bool _triggerMode;
     private uint _expoTime = 100000;
@@ -114,8 +113,7 @@ public class Toupcam
     {
         _callback = callback;
         _running = true;
-        _thread = new Thread(Run) { IsBackground = true };
-        _thread.Start();
+        new Thread(Run) { IsBackground = true }.Start();
     }
 
     public void Trigger(ushort count) => _triggered.Set();

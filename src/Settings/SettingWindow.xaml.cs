@@ -23,12 +23,14 @@ namespace EvmeVo.Settings
 
         private void DECSensitivity_SelectionChanged(object sender, SelectionChangedEventArgs e) => _viewModel.ChangedDECSensitivityCommand.Execute(null);
 
-        private void FocalLength_KeyDown(object sender, KeyEventArgs e)
+        /// <summary>
+        /// Enter or leaving the focal length box commits the entry.
+        /// </summary>
+        private void FocalLength_Commit(object sender, RoutedEventArgs e)
         {
-            if (e.Key == Key.Enter) _viewModel.ChangeForculLengthCommand.Execute(null);
+            if (e is KeyEventArgs key && key.Key != Key.Enter) return;
+            _viewModel.ChangeForculLengthCommand.Execute(null);
         }
-
-        private void FocalLength_LostFocus(object sender, RoutedEventArgs e) => _viewModel.ChangeForculLengthCommand.Execute(null);
 
         private void UseLastCalibration_Changed(object sender, RoutedEventArgs e) =>
             (IsChecked(sender) ? _viewModel.CheckedUseLastCalibrationEnabledCommand : _viewModel.UncheckedUseLastCalibrationEnabledCommand).Execute(null);
