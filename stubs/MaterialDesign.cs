@@ -1,6 +1,7 @@
 // Plain stand-in for MaterialDesignThemes.Wpf, which the package registry here does not serve.
 // Only the members the program calls, plus a Snackbar control to show the queued messages.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -24,19 +25,42 @@ namespace MaterialDesignThemes.Wpf
     }
 
     /// <summary>
-    /// Messages for a Snackbar. Enqueue and Clear may be called from any thread.
+    /// Messages for a Snackbar; they wait here until a Snackbar takes them. Enqueue and Clear may
+    /// be called from any thread.
     /// </summary>
     public class SnackbarMessageQueue
     {
-        internal event Action<object> MessageChanged;
+        private readonly Queue<object> _messages = new Queue<object>();
 
-        public void Enqueue(object content) => MessageChanged?.Invoke(content);
+        internal event Action MessageQueued;
 
-        public void Clear() => MessageChanged?.Invoke(null);
+        public void Enqueue(object content)
+        {
+            lock (_messages) _messages.Enqueue(content);
+            MessageQueued?.Invoke();
+        }
+
+        /// <summary>
+        /// Drops the messages still waiting.
+        /// </summary>
+        public void Clear()
+        {
+            lock (_messages) _messages.Clear();
+        }
+
+        internal bool TryTake(out object content)
+        {
+            lock (_messages)
+            {
+                var any = _messages.Count > 0;
+                content = any ? _messages.Dequeue() : null;
+                return any;
+            }
+        }
     }
 
     /// <summary>
-    /// Shows the newest message of its queue for a few seconds.
+    /// Shows the messages of its queue one after another, each for a few seconds.
     /// </summary>
     public class Snackbar : Border
     {
@@ -54,7 +78,11 @@ namespace MaterialDesignThemes.Wpf
             Padding = new Thickness(16, 8, 16, 8);
             CornerRadius = new CornerRadius(4);
             Visibility = Visibility.Collapsed;
-            _hideTimer.Tick += (s, e) => Show(null);
+            _hideTimer.Tick += (s, e) =>
+            {
+                _hideTimer.Stop();
+                ShowNext();
+            };
         }
 
         public SnackbarMessageQueue MessageQueue
@@ -65,23 +93,32 @@ namespace MaterialDesignThemes.Wpf
 
         private void Attach(SnackbarMessageQueue oldQueue, SnackbarMessageQueue newQueue)
         {
-            if (oldQueue != null) oldQueue.MessageChanged -= OnMessageChanged;
-            if (newQueue != null) newQueue.MessageChanged += OnMessageChanged;
+            if (oldQueue != null) oldQueue.MessageQueued -= OnMessageQueued;
+            if (newQueue == null) return;
+            newQueue.MessageQueued += OnMessageQueued;
+            // Messages enqueued before this Snackbar listened are waiting already.
+            OnMessageQueued();
         }
 
-        private void OnMessageChanged(object content) => Dispatcher.BeginInvoke(new Action(() => Show(content)));
+        private void OnMessageQueued() => Dispatcher.BeginInvoke(new Action(ShowNext));
 
-        private void Show(object content)
+        /// <summary>
+        /// Once the shown message has had its time, shows the next one, or hides when none waits.
+        /// </summary>
+        private void ShowNext()
         {
-            _hideTimer.Stop();
+            if (_hideTimer.IsEnabled) return;
+            object content = null;
+            var shown = MessageQueue?.TryTake(out content) == true;
             _text.Text = content?.ToString();
-            Visibility = content == null ? Visibility.Collapsed : Visibility.Visible;
-            if (content != null) _hideTimer.Start();
+            Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
+            if (shown) _hideTimer.Start();
         }
     }
 
     /// <summary>
-    /// Shows dialog content in a small window owned by the active window.
+    /// Shows dialog content in a small window owned by the active window, which takes no input
+    /// until the dialog closes.
     /// </summary>
     public static class DialogHost
     {
@@ -91,22 +128,30 @@ namespace MaterialDesignThemes.Wpf
         {
             var result = new TaskCompletionSource<object>();
             var windows = Application.Current.Windows.OfType<Window>();
+            var owner = windows.FirstOrDefault(w => w.IsActive) ?? Application.Current.MainWindow;
             var window = new Window
             {
                 Content = content,
                 SizeToContent = SizeToContent.WidthAndHeight,
                 ResizeMode = ResizeMode.NoResize,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Owner = windows.FirstOrDefault(w => w.IsActive) ?? Application.Current.MainWindow
+                Owner = owner
             };
             window.SetResourceReference(Control.BackgroundProperty, "BackgroundBrush");
             window.SetResourceReference(Control.ForegroundProperty, "ForegroundBrush");
+            object parameter = null;
             window.CommandBindings.Add(new CommandBinding(CloseDialogCommand, (s, e) =>
             {
-                result.TrySetResult(e.Parameter);
+                parameter = e.Parameter;
                 window.Close();
             }));
-            window.Closed += (s, e) => result.TrySetResult(null);
+            // The owner takes input again before the caller goes on, which may open the next dialog.
+            window.Closed += (s, e) =>
+            {
+                owner.IsEnabled = true;
+                result.TrySetResult(parameter);
+            };
+            owner.IsEnabled = false;
             window.Show();
             // The buttons ask again whether CloseDialogCommand can run, now that the window handles it.
             CommandManager.InvalidateRequerySuggested();

@@ -162,7 +162,8 @@ namespace EvmeVo.PolarAlignment
                 return;
             }
 
-            if (degree < 0) latitude = -latitude;
+            // The sign is read from the text, so "-0" gives a latitude between -1° and 0°.
+            if (LatitudeHourStr.Value.Trim().StartsWith("-", StringComparison.Ordinal)) latitude = -latitude;
             // The start button is enabled only for latitudes of zero or above.
             if (latitude < 0)
             {
@@ -221,7 +222,7 @@ namespace EvmeVo.PolarAlignment
                 LongitudeLabelStr.Value = label;
                 return;
             }
-            if (degree < 0) longitude = -longitude;
+            if (LongitudeHourStr.Value.Trim().StartsWith("-", StringComparison.Ordinal)) longitude = -longitude;
 
             Properties.Settings.Default.Longitude = longitude;
             Properties.Settings.Default.Save();
@@ -233,19 +234,20 @@ namespace EvmeVo.PolarAlignment
             var longitudeHour = (float)Math.Truncate(longitude);
             var longitudeMinute = (float)Math.Floor(Math.Abs(longitude - longitudeHour) * 60.0);
             var longitudeSecond = (float)Math.Floor((Math.Abs(longitude - longitudeHour) * 60.0 - longitudeMinute) * 60.0);
-            LongitudeHourStr.Value = longitudeHour.ToString();
+            LongitudeHourStr.Value = (longitude < 0 ? "-" : "") + Math.Abs(longitudeHour).ToString();
             LongitudeMinuteStr.Value = longitudeMinute.ToString();
             LongitudeSecondStr.Value = longitudeSecond.ToString();
         }
 
         void SetLatitudeDegree(double latitude)
         {
-            // Splits decimal degrees into whole parts, for example 35.5 gives 35, 30 and 0 and -35.5
-            // gives -35, 30 and 0: the sign stays on the degrees, as ChangedLatitude reads them back.
+            // Splits decimal degrees into whole parts, for example 35.5 gives 35, 30 and 0, -35.5
+            // gives -35, 30 and 0 and -0.5 gives -0, 30 and 0: the sign stays on the degrees, as
+            // ChangedLatitude reads them back.
             var latitudeHour = (int)Math.Truncate(latitude);
             var latitudeMinute = (float)Math.Floor(Math.Abs(latitude - latitudeHour) * 60.0);
             var latitudeSecond = (float)Math.Floor((Math.Abs(latitude - latitudeHour) * 60.0 - latitudeMinute) * 60.0);
-            LatitudeHourStr.Value = latitudeHour.ToString();
+            LatitudeHourStr.Value = (latitude < 0 ? "-" : "") + Math.Abs(latitudeHour).ToString();
             LatitudeMinuteStr.Value = latitudeMinute.ToString();
             LatitudeSecondStr.Value = latitudeSecond.ToString();
         }
@@ -623,6 +625,9 @@ namespace EvmeVo.PolarAlignment
         {
             SetLatitudeDegree(_currentLatitude);
             SetLongitudeDegree(_currentLongitude);
+            // Checked and saved as a typed entry is.
+            ChangedLatitude();
+            ChangedLongitude();
         }
 
         /// <summary>
