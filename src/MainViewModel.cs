@@ -177,7 +177,7 @@ namespace EvmeVo
             PolarAssistButtonEnabled.Value = false;
             // Slot 0 of CanvasItems is always the camera image. It is re-added as an empty item so
             // that SyncImage and ClearCanvasItems can index it.
-            this.CanvasItems.Clear();
+            lock (_canvasItemsLock) this.CanvasItems.Clear();
             var item = new ImageItem
             {
                 X = 0,
@@ -259,14 +259,18 @@ namespace EvmeVo
                     Height = targetBmpSource.Height * scale,
                     Source = targetBmpSource
                 };
-                CanvasItems[0] = item;
+                // Checked again under the lock, since the UI thread may have cleared the items.
+                lock (_canvasItemsLock)
+                {
+                    if (CanvasItems.Count > 0) CanvasItems[0] = item;
+                }
 
                 if (_isTarget)
                 {
                     // The preview crop uses the same full-resolution box as detection, so it
                     // follows any AdjustGuideArea shifts.
                     System.Windows.Int32Rect rect = new System.Windows.Int32Rect(_bmpGuideStarX, _bmpGuideStarY, _bmpGuideStarWidth, _bmpGuideStarHeight);
-                    GuideStarImage.Value = ImageUtil.GetDeBayerTrimBitmap(targetBmpSource, rect);
+                    GuideStarImage.Value = ImageUtil.GetDeBayerTrimBitmap(source, rect);
                 }
             });
         }
@@ -547,7 +551,7 @@ namespace EvmeVo
                 {
                     var settings = SingletonSettings.GetInstance();
                     _averageWhiteArea = 0;
-                    Point2d InitialStarCenterPoint = new Point2d(_bmpGuideStarWidth / 2.0, _bmpGuideStarWidth / 2.0);
+                    Point2d InitialStarCenterPoint = new Point2d(_bmpGuideStarWidth / 2.0, _bmpGuideStarHeight / 2.0);
 
                     Point2d GuideStarCenterPoint, MovedNorthEndPoint, CurrentPoint;
                     Point2d TargetDriftCenter = new Point2d(0, 0);
@@ -589,6 +593,7 @@ namespace EvmeVo
                     // cancellation or a detection exception.
                     while (!_canbreak)
                     {
+                        _cancellationToken.ThrowIfCancellationRequested();
                         _camera.PulseGuide(GuideDirections.guideSouth, _pulseMillisecondsrad);
                         Thread.Sleep(_pulseMillisecondsrad + 50);
                         MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
@@ -640,6 +645,7 @@ namespace EvmeVo
                     // as DEC backlash.
                     while (!_canbreak)
                     {
+                        _cancellationToken.ThrowIfCancellationRequested();
                         _camera.PulseGuide(GuideDirections.guideNorth, _radraConstAfterDec);
                         Thread.Sleep(_radraConstAfterDec + 50);
                         MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
@@ -674,6 +680,7 @@ namespace EvmeVo
                     //単位移動　pixelPerSecDEC
 
                     pulseMilliSecondOfDecGuide = (int)(unitPixel / _pixelPerSecDEC * 1000);
+                    _cancellationToken.ThrowIfCancellationRequested();
                     _camera.PulseGuide(GuideDirections.guideNorth, pulseMilliSecondOfDecGuide);
                     Thread.Sleep(pulseMilliSecondOfDecGuide + 50);
 
@@ -704,6 +711,7 @@ namespace EvmeVo
                     _canbreak = false;
                     while (!_canbreak)
                     {
+                        _cancellationToken.ThrowIfCancellationRequested();
                         _camera.PulseGuide(GuideDirections.guideEast, _pulseMillisecondsrad);
                         Thread.Sleep(_pulseMillisecondsrad + 50);
                         MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
@@ -754,6 +762,7 @@ namespace EvmeVo
                     {
                         //ガイド位置保持がONの時
                         _pulseMillisecondsrad = (int)(offsetDEC / _pixelPerSecRA * 1000.0);
+                        _cancellationToken.ThrowIfCancellationRequested();
                         _camera.PulseGuide(GuideDirections.guideWest, _pulseMillisecondsrad);
                         Thread.Sleep(_pulseMillisecondsrad + 50);
 
@@ -778,6 +787,7 @@ namespace EvmeVo
                     else
                     {
                         _pulseMillisecondsrad = (int)(unitPixel / _pixelPerSecRA * 1000.0);
+                        _cancellationToken.ThrowIfCancellationRequested();
                         _camera.PulseGuide(GuideDirections.guideWest, _pulseMillisecondsrad);
                         Thread.Sleep(_pulseMillisecondsrad + 50);
                         MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
@@ -889,9 +899,8 @@ namespace EvmeVo
                 }
 
                 var sw = DateTime.Now;
-                // The reference is the box centre in ROI coordinates. The Y term uses the width,
-                // which matches the square outlines drawn elsewhere.
-                Point2d center = new Point2d(_bmpGuideStarWidth / 2.0, _bmpGuideStarWidth / 2.0);
+                // The reference is the box centre in ROI coordinates.
+                Point2d center = new Point2d(_bmpGuideStarWidth / 2.0, _bmpGuideStarHeight / 2.0);
                 bool isPointNan = false;
 
                 while (_isGuiding)
@@ -981,6 +990,9 @@ namespace EvmeVo
                         if (Math.Sqrt(Math.Pow(vec.Item0, 2) + Math.Pow(vec.Item1, 2))
                                 <= settings.GuideThreshold)
                             continue;
+
+                        // A stop after the detection above ends the loop before a pulse is sent.
+                        _cancellationToken.ThrowIfCancellationRequested();
 
                         // Only the larger axis is corrected per frame. For example, an RA error of
                         // 1.5 px at 3 px/s is a 500 ms pulse before sensitivity scaling.
@@ -1257,7 +1269,7 @@ namespace EvmeVo
 
             // Leaving trigger mode lets the camera resume free-running frames for live view.
             _camera.IsTriggerMode = false;
-            this.CanvasItems.Clear();
+            lock (_canvasItemsLock) this.CanvasItems.Clear();
             var item = new ImageItem
             {
                 X = 0,
@@ -1488,7 +1500,7 @@ namespace EvmeVo
         [RelayCommand]
         private void CaptureImage()
         {
-            if (_camera == null) { return; }
+            if (_camera == null || _latestSourceImage == null) { return; }
 
             var folder = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
             folder = Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd"));
@@ -1647,7 +1659,7 @@ namespace EvmeVo
             // Keeps only slot 0, the camera image, and removes overlays, so later index-based
             // writes start from a known layout.
             ImageItem image = (ImageItem)_canvasItems[0];
-            _canvasItems.Clear();
+            lock (_canvasItemsLock) _canvasItems.Clear();
             if (this._canvasItems.Count == 0)
             {
                 _canvasItems.Add(image);

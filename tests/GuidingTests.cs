@@ -112,6 +112,9 @@ namespace Autoguider.Tests
             var pairs = new[] { 'a', 'b', 'c' }.Enumerate(2).Select(p => new string(p));
 
             Assert.Equal(new[] { "ab", "ac", "bc" }, pairs);
+            // Equal or null elements are told apart by their position.
+            Assert.Equal(new[] { "aa", "ab", "ab" }, new[] { 'a', 'a', 'b' }.Enumerate(2).Select(p => new string(p)));
+            Assert.Equal(3, new[] { null, "a", null }.Enumerate(2).Count());
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using EvmeVo.DataType;
 using EvmeVo.PolarAlignment;
@@ -54,6 +56,21 @@ namespace Autoguider.Tests
             Assert.False(solved.IsNaN());
             Assert.InRange(Math.Abs(solved.RightAscension / Deg - 40) * Math.Cos(89 * Deg), 0, 0.03);
             Assert.InRange(Math.Abs(solved.Declination / Deg - 89), 0, 0.03);
+        }
+
+        [Fact]
+        public void CatalogueQuadsAreBuiltFromRealNeighboursOnly()
+        {
+            // Near 0h the search window holds a star with only four neighbours at most 0.1 mag
+            // fainter, so a fifth corner would be the far sentinel (centroid near 5e8 arcsec).
+            using var image = DrawSky(0, 89 * Deg);
+            var solver = new PlateSolve(160, 3.75);
+
+            Assert.False(solver.PolarPlateSolve(image, CancellationToken.None).IsNaN());
+
+            var quads = (List<Quad>)typeof(PlateSolve).GetField("_databaseQuad", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(solver);
+            Assert.NotEmpty(quads);
+            Assert.All(quads, quad => Assert.InRange(Math.Abs(quad.x) + Math.Abs(quad.y), 0, 1e6));
         }
 
         [Fact]

@@ -26,6 +26,7 @@ namespace EvmeVo.Camera
         private bool _isCameraImageReady;
         private Action<BitmapSource> _getImageAction;
         private Action _disconnectedAction;
+        private System.Timers.Timer _guidepulseTimer;
         // ピクセルサイズ X
         private float _pixelSizeX = 3.75f;
         // ピクセルサイズ Y
@@ -160,15 +161,13 @@ namespace EvmeVo.Camera
                 return false;
             }
 
-            // Connection fails only when the last device's model is not "VA225C". Device 0 is
-            // opened regardless of its model.
-            for (int i = 0; i < devices.Length; i++)
+            // The first device whose model is "VA225C" is opened. Connection fails when there is
+            // none.
+            int index = Array.FindIndex(devices, device => device.model.name == "VA225C");
+            if (index < 0)
             {
-                if (devices[i].model.name != "VA225C" && i == devices.Length - 1)
-                {
-                    _isConnected = false;
-                    return false;
-                }
+                _isConnected = false;
+                return false;
             }
 
             // Any handle left from an earlier session is closed before reopening, so only one
@@ -177,7 +176,7 @@ namespace EvmeVo.Camera
             {
                 _cam.Close();
             }
-            _cam = Toupcam.Open(devices[0].id);
+            _cam = Toupcam.Open(devices[index].id);
             
             _cam.get_Size(out _imageWidth, out _imageHeight);
             _cam.get_PixelSize(0, out _pixelSizeX, out _pixelSizeY);
@@ -200,14 +199,13 @@ namespace EvmeVo.Camera
         }
         public bool CheckConnect()
         {
-            // Reports connected if any Toupcam device is present, not necessarily the one that was
-            // opened.
+            // Reports connected while a camera opened by StartConnect is open and any Toupcam
+            // device is present, not necessarily the one that was opened.
             if (Toupcam.EnumV2().Length == 0)
             {
                 _isConnected = false;
                 return _isConnected;
             }
-            _isConnected = true;
             return _isConnected;
         }
         public void Trigger()
@@ -216,14 +214,15 @@ namespace EvmeVo.Camera
         }
         /// <summary>
         /// Duration is in milliseconds. IsPulseGuiding stays true until a one-shot timer of the
-        /// same length fires. A stop command returns before setting the flag or starting the timer.
+        /// same length, at least 1 ms, fires. A stop command returns before setting the flag or
+        /// starting the timer.
         /// </summary>
         public void PulseGuide(GuideDirections Direction, int Duration)
         {
             UInt32 value = (UInt32)Duration;
             System.Timers.Timer guidepulseTimer = new System.Timers.Timer();
             guidepulseTimer.AutoReset = false;
-            guidepulseTimer.Interval = Duration;
+            guidepulseTimer.Interval = Math.Max(1, Duration);
             guidepulseTimer.Elapsed += GuidepulseTimer_Elapsed;
             switch (Direction)
             {
@@ -244,11 +243,13 @@ namespace EvmeVo.Camera
                     return;
             }
             _isPulseGuiding = true;
+            _guidepulseTimer = guidepulseTimer;
             guidepulseTimer.Enabled = true;
         }
         private void GuidepulseTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            _isPulseGuiding = false;
+            // Only the timer of the latest pulse ends it; an earlier pulse's timer leaves the flag.
+            if (sender == _guidepulseTimer) _isPulseGuiding = false;
         }
         private void GetImage()
         {
@@ -262,8 +263,8 @@ namespace EvmeVo.Camera
                 // ビットマップに変換       
                 var image = m.ToBitmapSource();
                 image.Freeze();
-                _isCameraImageReady = true;
                 _previewBitmap = image;
+                _isCameraImageReady = true;
             }
         }
         public System.Windows.Media.Imaging.BitmapSource GetBitmapSource()

@@ -36,7 +36,7 @@ namespace EvmeVo.DataType
             if (xyz.X == 0 && xyz.Y == 0)
             {
                 this.RightAscension = 0.0;
-                this.Declination = Math.PI / 2;
+                this.Declination = xyz.Z < 0 ? -Math.PI / 2 : Math.PI / 2;
                 return;
             }
             // 通常の場合

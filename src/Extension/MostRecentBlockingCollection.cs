@@ -12,44 +12,36 @@ namespace EvmeVo.Extension
     {
         /// <summary>
         /// A bounded channel that drops the oldest item when full, so Add never waits. _count
-        /// mirrors the number of buffered items.
+        /// mirrors the number of buffered items: Add counts each item in, and Take and the drop
+        /// count it out.
         /// </summary>
         private readonly Channel<T> _channel;
-        private readonly int _capacity;
         // チャンネルの実際の要素数を厳密に保持するローカルカウンタ
         private int _count; 
 
         public MostRecentBlockingCollection(int capacity)
         {
-            _capacity = capacity;
             _channel = Channel.CreateBounded<T>(
                 new BoundedChannelOptions(capacity)
                 {
                     FullMode = BoundedChannelFullMode.DropOldest,
                     SingleWriter = true
-                });
+                },
+                dropped => Interlocked.Decrement(ref _count));
         }
 
         public bool IsCompleted => _channel.Reader.Completion.IsCompleted;
 
         /// <summary>
-        /// When the buffer is full, the write drops one old item and adds the new one. The count is
-        /// then left unchanged, so it stays at the capacity.
+        /// When the buffer is full, the write drops one old item, which the drop callback counts
+        /// out, and adds the new one.
         /// </summary>
         public void Add(T item)
         {
-            // 追加前に上限に達していたかどうか記録
-            bool isFull = _count >= _capacity;
-
             // 書き込み時の待機処理を完全にスキップして即座にドロップ
             _channel.Writer.WriteAsync(item).AsTask().GetAwaiter().GetResult();
 
-            // 元々上限に達していた場合、削除・追加で総数は変わらないため、
-            // カウンタはインクリメントしない（これにより Count == Capacity が完璧に維持される）
-            if (!isFull)
-            {
-                Interlocked.Increment(ref _count);
-            }
+            Interlocked.Increment(ref _count);
         }
 
         /// <summary>

@@ -171,9 +171,9 @@ namespace EvmeVo.PolarAlignment
           }
         }
 
-        // The sentinel is always in the list, so a count of at least 3 only means two real
-        // neighbours were found. With fewer than three stars, index 2 can still be the sentinel.
-        if (candidatePointList.Count >= 3)
+        // The sentinel is always in the list, so a count of at least 4 means three real
+        // neighbours were found and the sentinel is not one of the corners.
+        if (candidatePointList.Count >= 4)
         {
           List<double> dists = new List<double>(6);
 
@@ -315,8 +315,8 @@ namespace EvmeVo.PolarAlignment
 
         // Five neighbours are kept and every 3-of-5 subset forms a quad with the anchor. This
         // gives 10 quads per star, so an image quad can still match when a catalogue star is
-        // missing from the image.
-        if (candidatePointList.Count >= n)
+        // missing from the image. The sentinel behind them makes the count at least n + 1.
+        if (candidatePointList.Count > n)
         {
           foreach (int[] quad in quads)
           {

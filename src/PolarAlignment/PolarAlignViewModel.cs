@@ -275,7 +275,7 @@ namespace EvmeVo.PolarAlignment
             // Cancelling ends the background task at its next token check. InitializeCanvas clears
             // the running flags and restores the Start label.
             _cancellationTokenSource.Cancel();
-            InitializeCanvas();
+            lock (_canvasItemsLock) InitializeCanvas();
         }
 
         private void PolarAlign()
@@ -396,22 +396,22 @@ namespace EvmeVo.PolarAlignment
                 if (distance <= 0.000872)
                 {
                     DiffStatusStr.Value = (string)_stringDictionary["Description_Diff_Status_Excellent"];
-                    ChangeScaleToFifteenMinute(diff);
+                    lock (_canvasItemsLock) ChangeScaleToFifteenMinute(diff);
                 }
                 else if (distance <= 0.00436)
                 {
                     DiffStatusStr.Value = (string)_stringDictionary["Description_Diff_Status_Good"];
-                    ChangeScaleToFifteenMinute(diff);
+                    lock (_canvasItemsLock) ChangeScaleToFifteenMinute(diff);
                 }
                 else if (distance <= 0.0174533)
                 {
                     DiffStatusStr.Value = (string)_stringDictionary["Description_Diff_Status_Good"];
-                    ChangeScaleToOneDegree(diff);
+                    lock (_canvasItemsLock) ChangeScaleToOneDegree(diff);
                 }
                 else
                 {
                     DiffStatusStr.Value = (string)_stringDictionary["Description_Diff_Status_Poor"];
-                    ChangeScaleToTenDegree(diff);
+                    lock (_canvasItemsLock) ChangeScaleToTenDegree(diff);
                 }
 
                 await dialog.Dispatcher.Invoke(async () => { await MessageOKBox.Show((string)_stringDictionary["Alert_CompletedPolarCalculation"], (string)_stringDictionary["Description_Confirm"]); });
@@ -457,25 +457,31 @@ namespace EvmeVo.PolarAlignment
                     if (distanceAlign <= 0.000872)
                     {
                         DiffStatusStr.Value = (string)_stringDictionary["Description_Diff_Status_Excellent"];
-                        ChangeScaleToFifteenMinute(diffAlign);
+                        lock (_canvasItemsLock) ChangeScaleToFifteenMinute(diffAlign);
                     }
                     else if (distanceAlign <= 0.00436)
                     {
                         DiffStatusStr.Value = (string)_stringDictionary["Description_Diff_Status_Good"];
-                        ChangeScaleToFifteenMinute(diffAlign);
+                        lock (_canvasItemsLock) ChangeScaleToFifteenMinute(diffAlign);
                     }
                     else if (distanceAlign <= 0.0174533) //1度
                     {
                         DiffStatusStr.Value = (string)_stringDictionary["Description_Diff_Status_Good"];
-                        ChangeScaleToOneDegree(diffAlign);
+                        lock (_canvasItemsLock) ChangeScaleToOneDegree(diffAlign);
                     }
                     else
                     {
                         DiffStatusStr.Value = (string)_stringDictionary["Description_Diff_Status_Poor"];
-                        ChangeScaleToTenDegree(diffAlign);
+                        lock (_canvasItemsLock) ChangeScaleToTenDegree(diffAlign);
                     }
                 }
-            }, token);
+            }, token).ContinueWith(task =>
+            {
+                // A run that fails, for example when plate solving throws, ends as Stop does and
+                // says so.
+                lock (_canvasItemsLock) InitializeCanvas();
+                InfoMessageQueue.Enqueue((string)_stringDictionary["Alert_FailedPolarAlignment"]);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -516,13 +522,14 @@ namespace EvmeVo.PolarAlignment
             token.ThrowIfCancellationRequested();
             if (!_camera.IsConnected)
             {
-                InitializeCanvas();
+                lock (_canvasItemsLock) InitializeCanvas();
                 throw new TaskCanceledException();
             }
 
             while (!_camera.IsCameraImageReady)
             {
                 Thread.Sleep(200);
+                token.ThrowIfCancellationRequested();
             }
             var src = _camera.GetBitmapSource();
 
@@ -547,13 +554,13 @@ namespace EvmeVo.PolarAlignment
                     using (var srcAdd = new Mat())
                     {
                         pixOne.ConvertTo(pixAdd, MatType.CV_16UC1);
-                        pixWork += pixAdd;
+                        Cv2.Add(pixWork, pixAdd, pixWork);
                         pixTwo.ConvertTo(srcAdd, MatType.CV_16UC1);
 
                         // それらを足し算する
-                        pixWork += srcAdd;
+                        Cv2.Add(pixWork, srcAdd, pixWork);
                         // 2で割る
-                        pixWork /= 2;
+                        pixWork.ConvertTo(pixWork, MatType.CV_16UC1, 0.5);
                         pixWork.ConvertTo(imgOut, MatType.CV_8UC1);
 
                         // 結果出力

@@ -95,6 +95,7 @@ public partial class SettingViewModel
 
         LockGuidePositionEnabled.Value = instance.IsLockGuidePosition;
         UseLastCalibrationEnabled.Value = instance.IsUseLastCalibration;
+        ManualGuideEnabled.Value = instance.IsManualGuideEnabled;
 
         // 言語設定
         var language = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
