@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
 using System.Threading.Channels;
 
 namespace EvmeVo.Extension
@@ -11,13 +10,10 @@ namespace EvmeVo.Extension
     public class MostRecentBlockingCollection<T>
     {
         /// <summary>
-        /// A bounded channel that drops the oldest item when full, so Add never waits. _count
-        /// mirrors the number of buffered items: Add counts each item in, and Take and the drop
-        /// count it out.
+        /// A bounded channel that drops the oldest item when full, so Add never waits. Count is the
+        /// channel's own count of buffered items.
         /// </summary>
         private readonly Channel<T> _channel;
-        // チャンネルの実際の要素数を厳密に保持するローカルカウンタ
-        private int _count; 
 
         public MostRecentBlockingCollection(int capacity)
         {
@@ -26,22 +22,18 @@ namespace EvmeVo.Extension
                 {
                     FullMode = BoundedChannelFullMode.DropOldest,
                     SingleWriter = true
-                },
-                dropped => Interlocked.Decrement(ref _count));
+                });
         }
 
         public bool IsCompleted => _channel.Reader.Completion.IsCompleted;
 
         /// <summary>
-        /// When the buffer is full, the write drops one old item, which the drop callback counts
-        /// out, and adds the new one.
+        /// When the buffer is full, the write drops one old item and adds the new one.
         /// </summary>
         public void Add(T item)
         {
             // 書き込み時の待機処理を完全にスキップして即座にドロップ
             _channel.Writer.WriteAsync(item).AsTask().GetAwaiter().GetResult();
-
-            Interlocked.Increment(ref _count);
         }
 
         /// <summary>
@@ -50,15 +42,12 @@ namespace EvmeVo.Extension
         /// </summary>
         public T Take()
         {
-            var result = _channel.Reader.ReadAsync().AsTask().GetAwaiter().GetResult();
-            Interlocked.Decrement(ref _count);
-            return result;
+            return _channel.Reader.ReadAsync().AsTask().GetAwaiter().GetResult();
         }
 
         public void CompleteAdding() => _channel.Writer.Complete();
 
-        // 変なマイナスの値を参照してエラーにならないよう最低0を保証
-        public int Count => System.Math.Max(_count, 0);
+        public int Count => _channel.Reader.Count;
         
         /// <summary>
         /// Yields items until the writer has completed and the channel is drained. In between, it
@@ -70,7 +59,6 @@ namespace EvmeVo.Extension
             {
                 if (_channel.Reader.TryRead(out var item))
                 {
-                    Interlocked.Decrement(ref _count);
                     yield return item;
                 }
                 else
