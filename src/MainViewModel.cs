@@ -20,7 +20,6 @@ using Rectangle = System.Windows.Shapes.Rectangle;
 using EvmeVo.Dialog;
 using MaterialDesignThemes.Wpf;
 using System.Windows.Threading;
-using System.Linq;
 using System.IO;
 using Point = OpenCvSharp.Point;
 using EvmeVo.Settings;
@@ -214,11 +213,11 @@ namespace EvmeVo
                     if (_darkframeImage != null)
                     {
                         using (Mat darkMat = _darkframeImage.ToMat())
-                        using (Mat substractdMat = image - darkMat)
+                        using (Mat subtractedMat = image - darkMat)
                         {
                             // Dark subtraction uses saturating Mat arithmetic, so pixels darker
                             // than the dark frame clamp at 0 and do not wrap.
-                            substractdMat.CopyTo(image);
+                            subtractedMat.CopyTo(image);
                         }
                     }
                     // The raw frame is Bayer RG. It is converted straight to grey, blurred, and
@@ -311,10 +310,10 @@ namespace EvmeVo
                 // back to 8-bit. For example, pixel values of 200 and 220 sum to 420 and average
                 // to 210.
                 Mat addResultMat = Mat.Zeros(new OpenCvSharp.Size(_camera.CameraXSize, _camera.CameraYSize), MatType.CV_16UC1);
-                foreach (var _image in bitmapSources)
+                foreach (var image in bitmapSources)
                 {
                     using (Mat dst = new Mat())
-                    using (Mat src = _image.ToMat())
+                    using (Mat src = image.ToMat())
                     {
                         src.ConvertTo(dst, MatType.CV_16UC1);
                         addResultMat = addResultMat + dst;
@@ -329,9 +328,9 @@ namespace EvmeVo
                 if (_darkframeImage != null)
                 {
                     using (Mat darkMat = _darkframeImage.ToMat())
-                    using (Mat substractdMat = guideStarExtractMat - darkMat)
+                    using (Mat subtractedMat = guideStarExtractMat - darkMat)
                     {
-                        substractdMat.CopyTo(guideStarExtractMat);
+                        subtractedMat.CopyTo(guideStarExtractMat);
                     }
                 }
 
@@ -500,19 +499,19 @@ namespace EvmeVo
 
         private void StartCalibration()
         {
-            var proparties = Properties.Settings.Default;
+            var properties = Properties.Settings.Default;
 
             // The saved calibration is reused only when both rates are positive. A zero or
             // negative rate would make the pulse lengths divide by zero or flip sign.
             if (SingletonSettings.GetInstance().IsUseLastCalibration)
             {
-                if ((proparties.PixelPerSecDEC > 0) && (proparties.PixelPerSecRA > 0))
+                if ((properties.PixelPerSecDEC > 0) && (properties.PixelPerSecRA > 0))
                 {
-                    _isReverseDEC = proparties.IsReverseDEC;
-                    _backlashDEC = proparties.BacklashDEC;
-                    _pixelPerSecRA = proparties.PixelPerSecRA;
-                    _pixelPerSecDEC = proparties.PixelPerSecDEC;
-                    _rotationAngle = proparties.RotationAngle;
+                    _isReverseDEC = properties.IsReverseDEC;
+                    _backlashDEC = properties.BacklashDEC;
+                    _pixelPerSecRA = properties.PixelPerSecRA;
+                    _pixelPerSecDEC = properties.PixelPerSecDEC;
+                    _rotationAngle = properties.RotationAngle;
                     StartAutoguide();
                     return;
                 }
@@ -553,23 +552,23 @@ namespace EvmeVo
                     _averageWhiteArea = 0;
                     Point2d InitialStarCenterPoint = new Point2d(_bmpGuideStarWidth / 2.0, _bmpGuideStarHeight / 2.0);
 
-                    Point2d GuideStarCenterPoint, MovedNorthEndPoint, CurrentPoint;
+                    Point2d GuideStarCenterPoint, MovedEndPoint, CurrentPoint;
                     Point2d TargetDriftCenter = new Point2d(0, 0);
 
                     // Plate scale in arcsec per pixel is 206 times the pixel size in µm divided by
                     // the focal length in mm. For example, 3.75 µm at 200 mm gives about 3.86.
                     double resolution = 206 * _camera.PixelSizeX / (settings.FocalLength);
-                    double _pulseMilliSecondsper10px = Const.SIDEREAL_TRACKING_RATE * 2 / resolution;
+                    double estimatedPixelPerSec = Const.SIDEREAL_TRACKING_RATE * 2 / resolution;
 
                     Vec2d vecDecOffsetDirection = new Vec2d();
-                    Vec2d vecArratoDec = new Vec2d();
+                    Vec2d vecRaOffsetDirection = new Vec2d();
 
-                    int _radraConstAfterDec;
+                    int northPulseMilliseconds;
                     int pulseMilliSecondOfDecGuide;
 
                     //最初の画像取得
-                    MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
-                    AdjustGuideArea(InitialStarCenterPoint, MovedNorthEndPoint);
+                    MovedEndPoint = RequireDetection(_cancellationToken, true);
+                    AdjustGuideArea(InitialStarCenterPoint, MovedEndPoint);
 
                     double X = _bmpGuideStarX;
                     double Y = _bmpGuideStarY;
@@ -577,11 +576,11 @@ namespace EvmeVo
                     // The calibration step is a quarter of the box width. For example, a 60 px box
                     // gives a 15 px step.
                     int unitPixel = (int)(_bmpGuideStarWidth / 4.0);
-                    int _pulseMillisecondsrad = (int)(unitPixel / _pulseMilliSecondsper10px * 1000.0);
+                    int pulseMilliseconds = (int)(unitPixel / estimatedPixelPerSec * 1000.0);
                     double offsetDEC = 0;
 
                     List<double> resultUnits = new List<double>();
-                    bool _canbreak = false;
+                    bool canBreak = false;
 
 
                     //最初のpulse dec
@@ -591,28 +590,28 @@ namespace EvmeVo
                     // Repeats south pulses until the star has moved at least one unit from the
                     // start. This loop has no iteration limit and ends only on movement,
                     // cancellation or a detection exception.
-                    while (!_canbreak)
+                    while (!canBreak)
                     {
                         _cancellationToken.ThrowIfCancellationRequested();
-                        _camera.PulseGuide(GuideDirections.guideSouth, _pulseMillisecondsrad);
-                        Thread.Sleep(_pulseMillisecondsrad + 50);
-                        MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
+                        _camera.PulseGuide(GuideDirections.guideSouth, pulseMilliseconds);
+                        Thread.Sleep(pulseMilliseconds + 50);
+                        MovedEndPoint = RequireDetection(_cancellationToken, true);
 
-                        CurrentPoint = new Point2d(MovedNorthEndPoint.X + _bmpGuideStarX, MovedNorthEndPoint.Y + _bmpGuideStarY);
+                        CurrentPoint = new Point2d(MovedEndPoint.X + _bmpGuideStarX, MovedEndPoint.Y + _bmpGuideStarY);
                         offsetDEC = TargetDriftCenter.DistanceTo(CurrentPoint);
                         resultUnits.Add(offsetDEC);
 
-                        if (InitialStarCenterPoint.DistanceTo(MovedNorthEndPoint) >= unitPixel / 2.0)
+                        if (InitialStarCenterPoint.DistanceTo(MovedEndPoint) >= unitPixel / 2.0)
                         {
-                            AdjustGuideArea(InitialStarCenterPoint, MovedNorthEndPoint);
+                            AdjustGuideArea(InitialStarCenterPoint, MovedEndPoint);
                         }
 
                         if (offsetDEC >= unitPixel)
                         {
-                            _canbreak = true;
+                            canBreak = true;
                             vecDecOffsetDirection = (CurrentPoint - TargetDriftCenter).ToVec2d();
 
-                            GuideStarCenterPoint = MovedNorthEndPoint;
+                            GuideStarCenterPoint = MovedEndPoint;
                             TargetDriftCenter = CurrentPoint;
 
                         }
@@ -625,45 +624,45 @@ namespace EvmeVo
                         // The rate comes from the last pulse alone, which excludes the slack taken
                         // up by earlier pulses. For example, distances of 10 and 16 px after 2000
                         // ms pulses give 3 px/s.
-                        _pixelPerSecDEC = (resultUnits[last] - resultUnits[last - 1]) / (_pulseMillisecondsrad / 1000.0);
+                        _pixelPerSecDEC = (resultUnits[last] - resultUnits[last - 1]) / (pulseMilliseconds / 1000.0);
                     }
                     else
                     {
-                        _pixelPerSecDEC = resultUnits[0] / (_pulseMillisecondsrad / 1000.0);
+                        _pixelPerSecDEC = resultUnits[0] / (pulseMilliseconds / 1000.0);
                     }
 
-                    _radraConstAfterDec = (int)(_pulseMilliSecondsper10px / _pixelPerSecDEC * 1000);
+                    northPulseMilliseconds = (int)(estimatedPixelPerSec / _pixelPerSecDEC * 1000);
 
 
                     GuideStarCenterPoint = RequireDetection(_cancellationToken, true);
                     TargetDriftCenter = new Point2d(GuideStarCenterPoint.X + _bmpGuideStarX, GuideStarCenterPoint.Y + _bmpGuideStarY);
 
-                    _canbreak = false;
-                    int count_NorthIteration = 0;
+                    canBreak = false;
+                    int northIterationCount = 0;
                     // After the south run, north pulses are counted until the star moves back past
                     // the threshold. The pulse time spent before movement, scaled by 0.9, is taken
                     // as DEC backlash.
-                    while (!_canbreak)
+                    while (!canBreak)
                     {
                         _cancellationToken.ThrowIfCancellationRequested();
-                        _camera.PulseGuide(GuideDirections.guideNorth, _radraConstAfterDec);
-                        Thread.Sleep(_radraConstAfterDec + 50);
-                        MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
+                        _camera.PulseGuide(GuideDirections.guideNorth, northPulseMilliseconds);
+                        Thread.Sleep(northPulseMilliseconds + 50);
+                        MovedEndPoint = RequireDetection(_cancellationToken, true);
 
-                        CurrentPoint = new Point2d(MovedNorthEndPoint.X + _bmpGuideStarX, MovedNorthEndPoint.Y + _bmpGuideStarY);
+                        CurrentPoint = new Point2d(MovedEndPoint.X + _bmpGuideStarX, MovedEndPoint.Y + _bmpGuideStarY);
                         offsetDEC = TargetDriftCenter.DistanceTo(CurrentPoint);
 
-                        if (offsetDEC > _pulseMilliSecondsper10px)
+                        if (offsetDEC > estimatedPixelPerSec)
                         {
-                            _canbreak = true;
-                            var overMoved = offsetDEC - _pulseMilliSecondsper10px;
+                            canBreak = true;
+                            var overMoved = offsetDEC - estimatedPixelPerSec;
                             var overMovedMill = overMoved / _pixelPerSecDEC * 1000;
-                            _backlashDEC = (int)((_radraConstAfterDec * count_NorthIteration - overMovedMill - _radraConstAfterDec) * 0.9);
+                            _backlashDEC = (int)((northPulseMilliseconds * northIterationCount - overMovedMill - northPulseMilliseconds) * 0.9);
 
-                            GuideStarCenterPoint = MovedNorthEndPoint;
+                            GuideStarCenterPoint = MovedEndPoint;
                             TargetDriftCenter = CurrentPoint;
                         }
-                        count_NorthIteration++;
+                        northIterationCount++;
                     }
 
                     // A negative estimate means movement came sooner than the model expected, and
@@ -676,7 +675,7 @@ namespace EvmeVo
 
                     _latestGuideDirectionDEC = GuideDirections.guideNorth;
 
-                    AdjustGuideArea(InitialStarCenterPoint, MovedNorthEndPoint);
+                    AdjustGuideArea(InitialStarCenterPoint, MovedEndPoint);
                     //単位移動　pixelPerSecDEC
 
                     pulseMilliSecondOfDecGuide = (int)(unitPixel / _pixelPerSecDEC * 1000);
@@ -684,8 +683,8 @@ namespace EvmeVo
                     _camera.PulseGuide(GuideDirections.guideNorth, pulseMilliSecondOfDecGuide);
                     Thread.Sleep(pulseMilliSecondOfDecGuide + 50);
 
-                    MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
-                    CurrentPoint = new Point2d(MovedNorthEndPoint.X + _bmpGuideStarX, MovedNorthEndPoint.Y + _bmpGuideStarY);
+                    MovedEndPoint = RequireDetection(_cancellationToken, true);
+                    CurrentPoint = new Point2d(MovedEndPoint.X + _bmpGuideStarX, MovedEndPoint.Y + _bmpGuideStarY);
                     offsetDEC = TargetDriftCenter.DistanceTo(CurrentPoint);
 
                     double newpixelPerSecDEC = offsetDEC / (pulseMilliSecondOfDecGuide / 1000.0);
@@ -696,8 +695,8 @@ namespace EvmeVo
                         _pixelPerSecDEC = newpixelPerSecDEC;
 
                     _latestGuideDirectionDEC = GuideDirections.guideNorth;
-                    AdjustGuideArea(InitialStarCenterPoint, MovedNorthEndPoint);
-                    GuideStarCenterPoint = MovedNorthEndPoint;
+                    AdjustGuideArea(InitialStarCenterPoint, MovedEndPoint);
+                    GuideStarCenterPoint = MovedEndPoint;
                     TargetDriftCenter = CurrentPoint;
 
                     Vec2d vecReference = new Vec2d(-1, 0);
@@ -705,50 +704,49 @@ namespace EvmeVo
                     // The RA step is slightly smaller, a width / 4.5 unit, but is timed with the
                     // DEC rate.
                     unitPixel = (int)(_bmpGuideStarWidth / 4.5);
-                    _pulseMillisecondsrad = (int)(unitPixel / _pixelPerSecDEC * 1000.0);
+                    pulseMilliseconds = (int)(unitPixel / _pixelPerSecDEC * 1000.0);
 
                     resultUnits.Clear();
-                    _canbreak = false;
-                    while (!_canbreak)
+                    canBreak = false;
+                    while (!canBreak)
                     {
                         _cancellationToken.ThrowIfCancellationRequested();
-                        _camera.PulseGuide(GuideDirections.guideEast, _pulseMillisecondsrad);
-                        Thread.Sleep(_pulseMillisecondsrad + 50);
-                        MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
+                        _camera.PulseGuide(GuideDirections.guideEast, pulseMilliseconds);
+                        Thread.Sleep(pulseMilliseconds + 50);
+                        MovedEndPoint = RequireDetection(_cancellationToken, true);
 
-                        CurrentPoint = new Point2d(MovedNorthEndPoint.X + _bmpGuideStarX, MovedNorthEndPoint.Y + _bmpGuideStarY);
+                        CurrentPoint = new Point2d(MovedEndPoint.X + _bmpGuideStarX, MovedEndPoint.Y + _bmpGuideStarY);
                         offsetDEC = TargetDriftCenter.DistanceTo(CurrentPoint);
                         resultUnits.Add(offsetDEC);
 
-                        if (InitialStarCenterPoint.DistanceTo(MovedNorthEndPoint) >= unitPixel / 2.0)
+                        if (InitialStarCenterPoint.DistanceTo(MovedEndPoint) >= unitPixel / 2.0)
                         {
-                            AdjustGuideArea(InitialStarCenterPoint, MovedNorthEndPoint);
+                            AdjustGuideArea(InitialStarCenterPoint, MovedEndPoint);
                         }
                         if (offsetDEC >= unitPixel)
                         {
-                            _canbreak = true;
+                            canBreak = true;
                         }
                     }
 
                     if (resultUnits.Count >= 2)
                     {
                         var last = resultUnits.Count - 1;
-                        _pixelPerSecRA = (resultUnits[last] - resultUnits[last - 1]) / (_pulseMillisecondsrad / 1000.0);
+                        _pixelPerSecRA = (resultUnits[last] - resultUnits[last - 1]) / (pulseMilliseconds / 1000.0);
                     }
                     else
                     {
-                        _pixelPerSecRA = resultUnits[0] / (_pulseMillisecondsrad / 1000.0);
+                        _pixelPerSecRA = resultUnits[0] / (pulseMilliseconds / 1000.0);
                     }
 
-                    var tempVector = CurrentPoint - TargetDriftCenter;
-                    vecArratoDec = tempVector.ToVec2d();
+                    vecRaOffsetDirection = (CurrentPoint - TargetDriftCenter).ToVec2d();
                     // The camera rotation is the angle of the east-move vector from the -X axis.
                     // Guiding rotates each error vector by this angle into RA/DEC axes.
-                    _rotationAngle = VectorUtil.AngleBetween(vecReference, vecArratoDec);
+                    _rotationAngle = VectorUtil.AngleBetween(vecReference, vecRaOffsetDirection);
 
                     // DEC is reversed when the south-move vector lies on the positive-angle side
                     // of the RA vector. This is the sign VectorUtil.AngleBetween returns.
-                    if (VectorUtil.AngleBetween(vecArratoDec, vecDecOffsetDirection) > 0)
+                    if (VectorUtil.AngleBetween(vecRaOffsetDirection, vecDecOffsetDirection) > 0)
                     {
                         _isReverseDEC = true;
                     }
@@ -761,10 +759,10 @@ namespace EvmeVo
                     if (settings.IsLockGuidePosition)
                     {
                         //ガイド位置保持がONの時
-                        _pulseMillisecondsrad = (int)(offsetDEC / _pixelPerSecRA * 1000.0);
+                        pulseMilliseconds = (int)(offsetDEC / _pixelPerSecRA * 1000.0);
                         _cancellationToken.ThrowIfCancellationRequested();
-                        _camera.PulseGuide(GuideDirections.guideWest, _pulseMillisecondsrad);
-                        Thread.Sleep(_pulseMillisecondsrad + 50);
+                        _camera.PulseGuide(GuideDirections.guideWest, pulseMilliseconds);
+                        Thread.Sleep(pulseMilliseconds + 50);
 
                         _bmpGuideStarX = (int)X;
                         _bmpGuideStarY = (int)Y;
@@ -786,22 +784,22 @@ namespace EvmeVo
                     }
                     else
                     {
-                        _pulseMillisecondsrad = (int)(unitPixel / _pixelPerSecRA * 1000.0);
+                        pulseMilliseconds = (int)(unitPixel / _pixelPerSecRA * 1000.0);
                         _cancellationToken.ThrowIfCancellationRequested();
-                        _camera.PulseGuide(GuideDirections.guideWest, _pulseMillisecondsrad);
-                        Thread.Sleep(_pulseMillisecondsrad + 50);
-                        MovedNorthEndPoint = RequireDetection(_cancellationToken, true);
-                        AdjustGuideArea(InitialStarCenterPoint, MovedNorthEndPoint);
+                        _camera.PulseGuide(GuideDirections.guideWest, pulseMilliseconds);
+                        Thread.Sleep(pulseMilliseconds + 50);
+                        MovedEndPoint = RequireDetection(_cancellationToken, true);
+                        AdjustGuideArea(InitialStarCenterPoint, MovedEndPoint);
                     }
 
                     // Results are persisted so that a later run with IsUseLastCalibration can skip
                     // calibration.
-                    proparties.IsReverseDEC = _isReverseDEC;
-                    proparties.BacklashDEC = _backlashDEC;
-                    proparties.PixelPerSecRA = _pixelPerSecRA;
-                    proparties.PixelPerSecDEC = _pixelPerSecDEC;
-                    proparties.RotationAngle = _rotationAngle;
-                    proparties.Save();
+                    properties.IsReverseDEC = _isReverseDEC;
+                    properties.BacklashDEC = _backlashDEC;
+                    properties.PixelPerSecRA = _pixelPerSecRA;
+                    properties.PixelPerSecDEC = _pixelPerSecDEC;
+                    properties.RotationAngle = _rotationAngle;
+                    properties.Save();
                     this.InfoMessageQueue.Enqueue(_stringDictionary["Alert_CalibrationCompleted"]);
                     StartAutoguide();
 
@@ -996,45 +994,45 @@ namespace EvmeVo
 
                         // Only the larger axis is corrected per frame. For example, an RA error of
                         // 1.5 px at 3 px/s is a 500 ms pulse before sensitivity scaling.
-                        int puluseMilliSecondRa = Math.Abs((int)(vec.Item0 / _pixelPerSecRA * 1000.0));
-                        int puluseMilliSecondDec = Math.Abs((int)(vec.Item1 / _pixelPerSecDEC * 1000.0));
+                        int pulseMilliSecondRa = Math.Abs((int)(vec.Item0 / _pixelPerSecRA * 1000.0));
+                        int pulseMilliSecondDec = Math.Abs((int)(vec.Item1 / _pixelPerSecDEC * 1000.0));
 
-                        if (puluseMilliSecondRa > puluseMilliSecondDec)
+                        if (pulseMilliSecondRa > pulseMilliSecondDec)
                         {
                             //RA Dev
 
-                            puluseMilliSecondRa = (int)(puluseMilliSecondRa * settings.SensitivityRA);
+                            pulseMilliSecondRa = (int)(pulseMilliSecondRa * settings.SensitivityRA);
 
                             if (vec.Item0 >= 0)
                             {
-                                _camera.PulseGuide(GuideDirections.guideEast, Math.Abs(puluseMilliSecondRa));
+                                _camera.PulseGuide(GuideDirections.guideEast, Math.Abs(pulseMilliSecondRa));
                                 ManualGuideRightButtonStyle.Value = "MaterialDesignRaisedSecondaryButton";
                             }
                             else
                             {
 
-                                _camera.PulseGuide(GuideDirections.guideWest, Math.Abs(puluseMilliSecondRa));
+                                _camera.PulseGuide(GuideDirections.guideWest, Math.Abs(pulseMilliSecondRa));
                                 ManualGuideLeftButtonStyle.Value = "MaterialDesignRaisedSecondaryButton";
                             }
 
                             // Sleeping for the pulse length keeps the next frame from being taken
                             // while the mount is still moving.
-                            Thread.Sleep(puluseMilliSecondRa);
+                            Thread.Sleep(pulseMilliSecondRa);
                         }
                         else
                         {
                             //DEC Dev
 
-                            puluseMilliSecondDec = (int)(puluseMilliSecondDec * settings.SensitivityDEC);
+                            pulseMilliSecondDec = (int)(pulseMilliSecondDec * settings.SensitivityDEC);
 
                             if (vec.Item1 >= 0)
                             {
                                 //バックラッシュ考慮
                                 if (_latestGuideDirectionDEC == GuideDirections.guideSouth)
                                 {
-                                    puluseMilliSecondDec += (int)(_backlashDEC * settings.BacklashCorrection);
+                                    pulseMilliSecondDec += (int)(_backlashDEC * settings.BacklashCorrection);
                                 }
-                                _camera.PulseGuide(GuideDirections.guideNorth, Math.Abs(puluseMilliSecondDec));
+                                _camera.PulseGuide(GuideDirections.guideNorth, Math.Abs(pulseMilliSecondDec));
                                 ManualGuideUpButtonStyle.Value = "MaterialDesignRaisedSecondaryButton";
                                 _latestGuideDirectionDEC = GuideDirections.guideNorth;
                             }
@@ -1043,14 +1041,14 @@ namespace EvmeVo
                                 //バックラッシュ考慮
                                 if (_latestGuideDirectionDEC == GuideDirections.guideNorth)
                                 {
-                                    puluseMilliSecondDec += (int)(_backlashDEC * settings.BacklashCorrection);
+                                    pulseMilliSecondDec += (int)(_backlashDEC * settings.BacklashCorrection);
                                 }
-                                _camera.PulseGuide(GuideDirections.guideSouth, Math.Abs(puluseMilliSecondDec));
+                                _camera.PulseGuide(GuideDirections.guideSouth, Math.Abs(pulseMilliSecondDec));
                                 ManualGuideDownButtonStyle.Value = "MaterialDesignRaisedSecondaryButton";
                                 _latestGuideDirectionDEC = GuideDirections.guideSouth;
                             }
 
-                            Thread.Sleep(puluseMilliSecondDec);
+                            Thread.Sleep(pulseMilliSecondDec);
                         }
                     }
                     catch (PullImageFailException)
@@ -1109,9 +1107,9 @@ namespace EvmeVo
                 tryCounter++;
             }
 
-            using (Mat _binaryImg = _latestThresholdImage.ToMat())
+            using (Mat binaryImg = _latestThresholdImage.ToMat())
             {
-                int counter = Cv2.CountNonZero(_binaryImg);
+                int counter = Cv2.CountNonZero(binaryImg);
                 // A zero mean means no frame has been measured yet. Both calibration and guiding
                 // reset it to 0 so that the first frame becomes the reference.
                 if (_averageWhiteArea == 0)
@@ -1148,10 +1146,10 @@ namespace EvmeVo
 
                 // The ROI is taken in full-sensor pixel coordinates. The guide box must stay
                 // inside the frame, because OpenCV rejects a rect that crosses the image edge.
-                Mat roi_Mat = _binaryImg[roi_rect];
+                Mat roi_Mat = binaryImg[roi_rect];
                 Cv2.FindContours(roi_Mat, out Point[][] contours, out HierarchyIndex[] hierarchy, RetrievalModes.List, ContourApproximationModes.ApproxNone);
                 Point[] targetContour = null;
-                double picCircle = 0;
+                double pickedCircle = 0;
                 foreach (var contour in contours)
                 {
                     //数画素の恒星もあるらしい。とりあえず、そんなんはノイズだきゃらパスしたほないい
@@ -1164,14 +1162,14 @@ namespace EvmeVo
                         if (targetContour == null)
                         {
                             targetContour = contour;
-                            picCircle = checkCircle;
+                            pickedCircle = checkCircle;
                         }
                         else
                         {
-                            if (checkCircle > picCircle)
+                            if (checkCircle > pickedCircle)
                             {
                                 targetContour = contour;
-                                picCircle = checkCircle;
+                                pickedCircle = checkCircle;
                             }
                         }
                     }
@@ -1328,7 +1326,7 @@ namespace EvmeVo
         }
 
         [RelayCommand]
-        private void ToogleMonochrome()
+        private void ToggleMonochrome()
         {
             _isMonochrome = !_isMonochrome;
         }
@@ -1360,7 +1358,7 @@ namespace EvmeVo
         {
 
             _cancellationTokenSource = new CancellationTokenSource();
-            CancellationToken _cancellationToken = _cancellationTokenSource.Token;
+            CancellationToken cancellationToken = _cancellationTokenSource.Token;
 
             var dialog = new ProgressDialog();
             dialog.DataContext = new Ref<string>((string)_stringDictionary["Description_DarkFrameTaking"]);
@@ -1390,10 +1388,10 @@ namespace EvmeVo
                  {
                      Mat addResultMat = Mat.Zeros(new OpenCvSharp.Size(_camera.CameraXSize, _camera.CameraYSize), MatType.CV_16UC1);
 
-                     foreach (var _image in sources)
+                     foreach (var image in sources)
                      {
                          using (Mat dst = new Mat())
-                         using (Mat src = _image.ToMat())
+                         using (Mat src = image.ToMat())
                          {
                              src.ConvertTo(dst, MatType.CV_16UC1);
                              addResultMat = addResultMat + dst;
@@ -1403,7 +1401,7 @@ namespace EvmeVo
                      addResultMat.ConvertTo(resultMat, MatType.CV_8UC1);
                      addResultMat.Dispose();
 
-                     BitmapSource bitmapSource = (BitmapSource)resultMat.ToBitmapSource();
+                     BitmapSource bitmapSource = resultMat.ToBitmapSource();
                      bitmapSource.Freeze();
                      _darkframeImage = bitmapSource;
 
@@ -1413,12 +1411,12 @@ namespace EvmeVo
                      }));
                      InfoMessageQueue.Enqueue(_stringDictionary["Alert_DarkFrameEndTaking"]);
                  }
-             }, _cancellationToken);
+             }, cancellationToken);
         }
 
         private void VisibilityTimer_Tick(object sender, EventArgs e)
         {
-            StatusLabelVisibility.Value = (Visibility)StatusLabelVisibility.Value == Visibility.Visible ? Visibility.Hidden : Visibility.Visible;
+            StatusLabelVisibility.Value = StatusLabelVisibility.Value == Visibility.Visible ? Visibility.Hidden : Visibility.Visible;
         }
 
         [RelayCommand]
