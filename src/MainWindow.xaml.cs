@@ -72,7 +72,7 @@ namespace EvmeVo
             var polarViewModel = (PolarAlignViewModel)_polarAlignWindow.DataContext;
             polarViewModel.SetCameraInstance(_viewModel.GetCameraInstance());
             polarViewModel.SetDarkframe(_viewModel.GetDarkImage());
-            polarViewModel.SetDpi(VisualTreeHelper.GetDpi(this).PixelsPerDip);
+            polarViewModel.SetPixelsPerDip(VisualTreeHelper.GetDpi(this).PixelsPerDip);
             polarViewModel.InitLocation();
             _polarAlignWindow.Show();
             _polarAlignWindow.Activate();

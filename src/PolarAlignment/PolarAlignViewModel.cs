@@ -42,11 +42,11 @@ namespace EvmeVo.PolarAlignment
         public Ref<bool> CurrentLocationButtonEnabled { get; } = new Ref<bool>(false);
         public Ref<bool> StackEnabled { get; } = new Ref<bool>(false);
         public Ref<string> PixelSizeStr { get; } = new Ref<string>("3.75");
-        public Ref<string> LatitudeHourStr { get; } = new Ref<string>("");
+        public Ref<string> LatitudeDegreeStr { get; } = new Ref<string>("");
         public Ref<string> LatitudeMinuteStr { get; } = new Ref<string>("");
         public Ref<string> LatitudeSecondStr { get; } = new Ref<string>("");
         public Ref<string> LatitudeLabelStr { get; } = new Ref<string>("");
-        public Ref<string> LongitudeHourStr { get; } = new Ref<string>("");
+        public Ref<string> LongitudeDegreeStr { get; } = new Ref<string>("");
         public Ref<string> LongitudeMinuteStr { get; } = new Ref<string>("");
         public Ref<string> LongitudeSecondStr { get; } = new Ref<string>("");
         public Ref<string> LongitudeLabelStr { get; } = new Ref<string>("");
@@ -63,11 +63,11 @@ namespace EvmeVo.PolarAlignment
         private ResourceDictionary _stringDictionary = new ResourceDictionary();
         private ICamera _camera;
         private BitmapSource _darkframeImage;
-        private double _pixelPerDpi;
+        private double _pixelsPerDip;
         private double _currentLatitude;
         private double _currentLongitude;
         private CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
-        private bool _isPlateSoving = false;
+        private bool _isPlateSolving = false;
         private bool _isPolarAssisting = false;
         private GeoCoordinateWatcher _watcher = new GeoCoordinateWatcher();
         private PolarCoordinate _northPolar;
@@ -121,7 +121,7 @@ namespace EvmeVo.PolarAlignment
             var label = "";
 
             // All three fields must parse as whole numbers before any range check runs.
-            if (!int.TryParse(LatitudeHourStr.Value, out var degree)
+            if (!int.TryParse(LatitudeDegreeStr.Value, out var degree)
             || !int.TryParse(LatitudeMinuteStr.Value, out var minute)
             || !int.TryParse(LatitudeSecondStr.Value, out var second))
             {
@@ -163,7 +163,7 @@ namespace EvmeVo.PolarAlignment
             }
 
             // The sign is read from the text, so "-0" gives a latitude between -1° and 0°.
-            if (LatitudeHourStr.Value.Trim().StartsWith("-", StringComparison.Ordinal)) latitude = -latitude;
+            if (LatitudeDegreeStr.Value.Trim().StartsWith("-", StringComparison.Ordinal)) latitude = -latitude;
             // The start button is enabled only for latitudes of zero or above.
             if (latitude < 0)
             {
@@ -186,7 +186,7 @@ namespace EvmeVo.PolarAlignment
         {
             var label = "";
 
-            if (!int.TryParse(LongitudeHourStr.Value, out var degree)
+            if (!int.TryParse(LongitudeDegreeStr.Value, out var degree)
             || !int.TryParse(LongitudeMinuteStr.Value, out var minute)
             || !int.TryParse(LongitudeSecondStr.Value, out var second))
             {
@@ -222,7 +222,7 @@ namespace EvmeVo.PolarAlignment
                 LongitudeLabelStr.Value = label;
                 return;
             }
-            if (LongitudeHourStr.Value.Trim().StartsWith("-", StringComparison.Ordinal)) longitude = -longitude;
+            if (LongitudeDegreeStr.Value.Trim().StartsWith("-", StringComparison.Ordinal)) longitude = -longitude;
 
             Properties.Settings.Default.Longitude = longitude;
             Properties.Settings.Default.Save();
@@ -231,10 +231,10 @@ namespace EvmeVo.PolarAlignment
 
         void SetLongitudeDegree(double longitude)
         {
-            var longitudeHour = (float)Math.Truncate(longitude);
-            var longitudeMinute = (float)Math.Floor(Math.Abs(longitude - longitudeHour) * 60.0);
-            var longitudeSecond = (float)Math.Floor((Math.Abs(longitude - longitudeHour) * 60.0 - longitudeMinute) * 60.0);
-            LongitudeHourStr.Value = (longitude < 0 ? "-" : "") + Math.Abs(longitudeHour).ToString();
+            var longitudeDegree = (float)Math.Truncate(longitude);
+            var longitudeMinute = (float)Math.Floor(Math.Abs(longitude - longitudeDegree) * 60.0);
+            var longitudeSecond = (float)Math.Floor((Math.Abs(longitude - longitudeDegree) * 60.0 - longitudeMinute) * 60.0);
+            LongitudeDegreeStr.Value = (longitude < 0 ? "-" : "") + Math.Abs(longitudeDegree).ToString();
             LongitudeMinuteStr.Value = longitudeMinute.ToString();
             LongitudeSecondStr.Value = longitudeSecond.ToString();
         }
@@ -244,10 +244,10 @@ namespace EvmeVo.PolarAlignment
             // Splits decimal degrees into whole parts, for example 35.5 gives 35, 30 and 0, -35.5
             // gives -35, 30 and 0 and -0.5 gives -0, 30 and 0: the sign stays on the degrees, as
             // ChangedLatitude reads them back.
-            var latitudeHour = (int)Math.Truncate(latitude);
-            var latitudeMinute = (float)Math.Floor(Math.Abs(latitude - latitudeHour) * 60.0);
-            var latitudeSecond = (float)Math.Floor((Math.Abs(latitude - latitudeHour) * 60.0 - latitudeMinute) * 60.0);
-            LatitudeHourStr.Value = (latitude < 0 ? "-" : "") + Math.Abs(latitudeHour).ToString();
+            var latitudeDegree = (int)Math.Truncate(latitude);
+            var latitudeMinute = (float)Math.Floor(Math.Abs(latitude - latitudeDegree) * 60.0);
+            var latitudeSecond = (float)Math.Floor((Math.Abs(latitude - latitudeDegree) * 60.0 - latitudeMinute) * 60.0);
+            LatitudeDegreeStr.Value = (latitude < 0 ? "-" : "") + Math.Abs(latitudeDegree).ToString();
             LatitudeMinuteStr.Value = latitudeMinute.ToString();
             LatitudeSecondStr.Value = latitudeSecond.ToString();
         }
@@ -303,8 +303,8 @@ namespace EvmeVo.PolarAlignment
                 var longitude = Properties.Settings.Default.Longitude;
                 var latRad = (latitude * Math.PI / 180.0);
                 var lonRad = (longitude * Math.PI / 180.0);
-                _isPlateSoving = true;
-                while (_isPlateSoving)
+                _isPlateSolving = true;
+                while (_isPlateSolving)
                 {
                     // Frames are requested until one solves. A cancelled token or a disconnected
                     // camera leaves this loop through an exception thrown by
@@ -314,7 +314,7 @@ namespace EvmeVo.PolarAlignment
                         polar = _plateSolverOne.PolarPlateSolve(mat, token);
                         if (!polar.IsNaN())
                         {
-                            _isPlateSoving = false;
+                            _isPlateSolving = false;
                             break;
                         }
                         InfoMessageQueue.Clear();
@@ -327,15 +327,15 @@ namespace EvmeVo.PolarAlignment
                 // Dispatcher. The second frame is taken only after the user confirms; the mount is
                 // expected to be rotated in between.
                 await dialog.Dispatcher.Invoke(async () => { await MessageOKBox.Show((string)_stringDictionary["Alert_StartPolarCalculation"], (string)_stringDictionary["Description_Confirm"]); });
-                _isPlateSoving = true;
-                while (_isPlateSoving)
+                _isPlateSolving = true;
+                while (_isPlateSolving)
                 {
                     using (var mat = RequireThresholdImage(token).ToMat())
                     {
                         polar = _plateSolverTwo.PolarPlateSolve(mat, token);
                         if (!polar.IsNaN())
                         {
-                            _isPlateSoving = false;
+                            _isPlateSolving = false;
                             break;
                         }
                         InfoMessageQueue.Clear();
@@ -361,8 +361,8 @@ namespace EvmeVo.PolarAlignment
                 // The rotation axis pixel is converted to sky coordinates through the first
                 // frame's solution.
                 var polarDD = _plateSolverOne.ToEquatorialCoordinateFromImageProjection(point);
-                var Hibari = polarDD.toXYZ();
-                var transXYZFinal = Hibari.TransformBy(MatrixUtil.PrecessionMatrixNow());
+                var axisXYZ = polarDD.toXYZ();
+                var transXYZFinal = axisXYZ.TransformBy(MatrixUtil.PrecessionMatrixNow());
                 var convertNorthPolarFinal = new PolarCoordinate(transXYZFinal);
                 siderealTime = MatrixUtil.GetSiderealTime(MatrixUtil.GetMJDmsecNow(), longitude);
                 var finalXYZ = transXYZFinal.TransformBy(MatrixUtil.HorizontalMatrix(siderealTime, latRad));
@@ -572,7 +572,7 @@ namespace EvmeVo.PolarAlignment
 
             using (Mat src2 = src.ToMat())
             using (var img = new Mat())
-            using (var gaussiannImg = new Mat())
+            using (var gaussianImg = new Mat())
             using (var binaryImg = new Mat())
             {
                 // Dark frame subtraction on Mat saturates, so pixels darker than the dark frame
@@ -589,11 +589,11 @@ namespace EvmeVo.PolarAlignment
                 // The raw frame is treated as an RGGB Bayer mosaic and converted to gray.
                 Cv2.CvtColor(src2, img, ColorConversionCodes.BayerRG2GRAY);
 
-                Cv2.GaussianBlur(img, gaussiannImg, new OpenCvSharp.Size(3, 3), 3);
+                Cv2.GaussianBlur(img, gaussianImg, new OpenCvSharp.Size(3, 3), 3);
 
                 // With ThresholdTypes.Triangle the given threshold of 0 is ignored; OpenCV picks
                 // the threshold from the histogram.
-                Cv2.Threshold(gaussiannImg, binaryImg, 0, 255, ThresholdTypes.Triangle);
+                Cv2.Threshold(gaussianImg, binaryImg, 0, 255, ThresholdTypes.Triangle);
                 src = binaryImg.ToBitmapSource();
 
                 src.Freeze();
@@ -605,7 +605,7 @@ namespace EvmeVo.PolarAlignment
         {
             using (var newImage = new Mat(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "capture_18_46_15_086.jpg"), ImreadModes.Color))
             using (var grayImage = new Mat())
-            using (var gaussiannImage = new Mat())
+            using (var gaussianImage = new Mat())
             {
                 var binaryImage = new Mat();
                 Cv2.CvtColor(newImage, grayImage, ColorConversionCodes.RGB2GRAY, 0);
@@ -618,7 +618,7 @@ namespace EvmeVo.PolarAlignment
         {
             using (var newImage = new Mat(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "capture_18_46_45_416.jpg"), ImreadModes.Color))
             using (var grayImage = new Mat())
-            using (var gaussiannImage = new Mat())
+            using (var gaussianImage = new Mat())
             {
                 var binaryImage = new Mat();
                 Cv2.CvtColor(newImage, grayImage, ColorConversionCodes.RGB2GRAY, 0);
@@ -677,7 +677,7 @@ namespace EvmeVo.PolarAlignment
                 font,
                 20,
                 Brushes.LightGray,
-                _pixelPerDpi);
+                _pixelsPerDip);
 
             Items.Add(new TextBlockItem()
             {
@@ -716,7 +716,7 @@ namespace EvmeVo.PolarAlignment
                 font,
                 20,
                 Brushes.LightGray,
-                _pixelPerDpi);
+                _pixelsPerDip);
 
             Items[2] = new TextBlockItem()
             {
@@ -789,7 +789,7 @@ namespace EvmeVo.PolarAlignment
                 font,
                 20,
                 Brushes.LightGray,
-                _pixelPerDpi);
+                _pixelsPerDip);
 
             Items[2] = new TextBlockItem()
             {
@@ -856,7 +856,7 @@ namespace EvmeVo.PolarAlignment
                 font,
                 20,
                 Brushes.LightGray,
-                _pixelPerDpi);
+                _pixelsPerDip);
 
             Items[2] = new TextBlockItem()
             {
@@ -963,9 +963,9 @@ namespace EvmeVo.PolarAlignment
             _darkframeImage = image;
         }
 
-        public void SetDpi(double dpi)
+        public void SetPixelsPerDip(double pixelsPerDip)
         {
-            _pixelPerDpi = dpi;
+            _pixelsPerDip = pixelsPerDip;
         }
     }
 }

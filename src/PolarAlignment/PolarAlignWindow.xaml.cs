@@ -14,23 +14,23 @@ namespace EvmeVo.PolarAlignment
         public PolarAlignWindow()
         {
             // 一番最初にリソースをマージ、読み替える
-            var twoWordLang = System.Globalization.
+            var twoLetterLang = System.Globalization.
                 CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
             // Only Japanese gets its own dictionary. Every other culture falls back to English, so
             // only StringResource.ja.xaml and StringResource.en.xaml need to exist.
-            switch (twoWordLang)
+            switch (twoLetterLang)
             {
                 case "ja":
-                    twoWordLang = "ja";
+                    twoLetterLang = "ja";
                     break;
                 default:
-                    twoWordLang = "en";
+                    twoLetterLang = "en";
                     break;
             }
             var dic = new ResourceDictionary
             {
                 Source = new Uri(
-                    "Resources/StringResource." + twoWordLang + ".xaml",
+                    "Resources/StringResource." + twoLetterLang + ".xaml",
                     UriKind.Relative
                 )
             };
@@ -48,7 +48,7 @@ namespace EvmeVo.PolarAlignment
             // running behind a hidden window.
             var viewModel = (PolarAlignViewModel)DataContext;
             viewModel.StopPolarAlign();
-            e.Cancel             = true;
+            e.Cancel = true;
             this.Visibility = Visibility.Hidden;
         }
 
