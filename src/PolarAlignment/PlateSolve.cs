@@ -322,9 +322,7 @@ namespace EvmeVo.PolarAlignment
           {
             // -1 stands for the anchor, so this enumerates the six corner pairs of the quad.
             IEnumerable<int[]> combi = new int[] { quad[0], quad[1], quad[2], -1 }.Enumerate(2);
-            double largestDistance = 0.0;
             List<double> dists = new List<double>();
-            List<double> normalizedDistances = new List<double>();
 
             foreach (int[] indice in combi)
             {
@@ -336,8 +334,8 @@ namespace EvmeVo.PolarAlignment
             double x = (points[quadIndex].X + candidatePointList[quad[0]].X + candidatePointList[quad[1]].X + candidatePointList[quad[2]].X) / 4.0;
             double y = (points[quadIndex].Y + candidatePointList[quad[0]].Y + candidatePointList[quad[1]].Y + candidatePointList[quad[2]].Y) / 4.0;
 
-            largestDistance = dists.Max();
-            normalizedDistances = dists.Select(dist => dist / largestDistance).ToList();
+            double largestDistance = dists.Max();
+            List<double> normalizedDistances = dists.Select(dist => dist / largestDistance).ToList();
             normalizedDistances.Sort();
             Quad quadMaterial = new Quad(x, y, largestDistance, normalizedDistances[0], normalizedDistances[1], normalizedDistances[2], normalizedDistances[3], normalizedDistances[4]);
             lock (_databaseQuad)
@@ -478,15 +476,15 @@ namespace EvmeVo.PolarAlignment
     public Point2dMag ToProjection(PolarCoordinate centerPoint, PolarCoordinate changePoint)
     {
       double targetDec = changePoint.Declination;
-      double targetRAh = changePoint.RightAscension;
+      double targetRA = changePoint.RightAscension;
       double centerDec = centerPoint.Declination;
-      double centerRAh = centerPoint.RightAscension;
+      double centerRA = centerPoint.RightAscension;
 
       double sinDec1 = Math.Sin(centerDec);
       double cosDec1 = Math.Cos(centerDec);
       double sinDec2 = Math.Sin(targetDec);
       double cosDec2 = Math.Cos(targetDec);
-      double difRA = targetRAh - centerRAh;
+      double difRA = targetRA - centerRA;
       double sinDifRA = Math.Sin(difRA);
       double cosDifRA = Math.Cos(difRA);
       // Number of arcseconds in one radian. Scaling the denominator by it makes the gnomonic
@@ -508,14 +506,14 @@ namespace EvmeVo.PolarAlignment
       double y21 = abc_Y[1, 0];
       double y31 = abc_Y[2, 0];
 
-      Point2d nanashi = new Point2d();
+      Point2d imagePixel = new Point2d();
 
       // Inverts the 2x2 linear part of the affine fit by hand. The denominator is its determinant,
       // so a fit that is not invertible divides by zero.
-      nanashi.X = ((-1.0 * dbPixel.X * y21) + (dbPixel.Y * x21) - (x21 * y31) + (x31 * y21)) / ((-1 * x11 * y21) + (y11 * x21));
-      nanashi.Y = ((dbPixel.Y - y11 * nanashi.X - y31) / y21);
+      imagePixel.X = ((-1.0 * dbPixel.X * y21) + (dbPixel.Y * x21) - (x21 * y31) + (x31 * y21)) / ((-1 * x11 * y21) + (y11 * x21));
+      imagePixel.Y = ((dbPixel.Y - y11 * imagePixel.X - y31) / y21);
 
-      return nanashi;
+      return imagePixel;
     }
 
     public PolarCoordinate ToEquatorialCoordinateFromImageProjection(Point2d imagePixel)
@@ -527,26 +525,26 @@ namespace EvmeVo.PolarAlignment
 
     public PolarCoordinate ToEquatorialCoordinate(PolarCoordinate centerPoint, Point2d pixelCoordinate)
     {
-      double AD = centerPoint.Declination;
+      double centerDec = centerPoint.Declination;
       double t1 = Math.Atan2(-pixelCoordinate.Y, pixelCoordinate.X) - Math.PI / 2.0;
       // Distance from the tangent point in arcseconds is turned into the elevation angle above the
       // tangent plane. At the origin this is atan(inf), which is pi/2.
-      double OMG = Math.Atan(206264.80624709636 / Math.Sqrt(Math.Pow(pixelCoordinate.X, 2) + Math.Pow(pixelCoordinate.Y, 2)));
-      double TYO = Math.Asin(Math.Sin(OMG) * Math.Sin(AD) - Math.Cos(OMG) * Math.Cos(t1) * Math.Cos(AD));
-      double HON_ = t1;
-      if (HON_ < 0)
+      double elevation = Math.Atan(206264.80624709636 / Math.Sqrt(Math.Pow(pixelCoordinate.X, 2) + Math.Pow(pixelCoordinate.Y, 2)));
+      double declination = Math.Asin(Math.Sin(elevation) * Math.Sin(centerDec) - Math.Cos(elevation) * Math.Cos(t1) * Math.Cos(centerDec));
+      double rightAscension = t1;
+      if (rightAscension < 0)
       {
         // The hour angle is normalized into 0 to 2pi so it fits the same range as catalogue right
         // ascension.
-        HON_ = 2 * Math.PI + HON_;
+        rightAscension = 2 * Math.PI + rightAscension;
       }
-      return new PolarCoordinate(HON_, TYO);
+      return new PolarCoordinate(rightAscension, declination);
     }
 
 
     private double HMS2Rad(double h, double m, double s)
     {
-      return ((15 * (double)h) + (0.25 * (double)m) + ((1 / 240.0) * (double)s)) * Math.PI / 180;
+      return ((15 * h) + (0.25 * m) + ((1 / 240.0) * s)) * Math.PI / 180;
     }
 
     private double DegreeMS2Rad(double deg, double m, double s)
