@@ -59,7 +59,7 @@ namespace EvmeVo
 
         private void Settings_Click(object sender, RoutedEventArgs e)
         {
-            _settingViewModel.InitForculLength();
+            _settingViewModel.InitFocalLength();
             new SettingWindow(_settingViewModel) { Owner = this }.ShowDialog();
         }
 

@@ -125,7 +125,7 @@ namespace EvmeVo.PolarAlignment
             || !int.TryParse(LatitudeMinuteStr.Value, out var minute)
             || !int.TryParse(LatitudeSecondStr.Value, out var second))
             {
-                label = (string)_stringDictionary["Alert_Error_ForculLength"];
+                label = (string)_stringDictionary["Alert_Error_FocalLength"];
                 LatitudeLabelStr.Value = label;
                 return;
             }
@@ -190,7 +190,7 @@ namespace EvmeVo.PolarAlignment
             || !int.TryParse(LongitudeMinuteStr.Value, out var minute)
             || !int.TryParse(LongitudeSecondStr.Value, out var second))
             {
-                label = (string)_stringDictionary["Alert_Error_ForculLength"];
+                label = (string)_stringDictionary["Alert_Error_FocalLength"];
                 LongitudeLabelStr.Value = label;
                 return;
             }

@@ -104,7 +104,7 @@ public partial class SettingViewModel
             language = "en";
         }
         // Only Japanese gets its own string file; every other culture falls back to the English
-        // resource, so the lookup in ChangeForculLength always finds one of the two dictionaries.
+        // resource, so the lookup in ChangeFocalLength always finds one of the two dictionaries.
         this._stringDictionary.Source = new Uri($"Resources/StringResource.{language}.xaml", UriKind.Relative);
     }
 
@@ -115,33 +115,29 @@ public partial class SettingViewModel
     [RelayCommand]
     private void ChangedGuideThreshold()
     {
-        var guideThreshold = SingletonSettings.GetInstance();
-        guideThreshold.GuideThreshold = SelectedGuideThresholdId.Value;
+        SingletonSettings.GetInstance().GuideThreshold = SelectedGuideThresholdId.Value;
     }
 
     [RelayCommand]
     private void ChangedBacklashCorrection()
     {
-        var backlashCorrection = SingletonSettings.GetInstance();
-        backlashCorrection.BacklashCorrection = SelectedBacklashCorrectionId.Value;
+        SingletonSettings.GetInstance().BacklashCorrection = SelectedBacklashCorrectionId.Value;
     }
 
     [RelayCommand]
     private void ChangedRASensitivity()
     {
-        var backlashCorrection = SingletonSettings.GetInstance();
-        backlashCorrection.SensitivityRA = SelectedRASensitivityId.Value;
+        SingletonSettings.GetInstance().SensitivityRA = SelectedRASensitivityId.Value;
     }
 
     [RelayCommand]
     private void ChangedDECSensitivity()
     {
-        var backlashCorrection = SingletonSettings.GetInstance();
-        backlashCorrection.SensitivityDEC = SelectedDECSensitivityId.Value;
+        SingletonSettings.GetInstance().SensitivityDEC = SelectedDECSensitivityId.Value;
     }
 
     [RelayCommand]
-    private void ChangeForculLength()
+    private void ChangeFocalLength()
     {
         var instance = SingletonSettings.GetInstance();
 
@@ -154,7 +150,7 @@ public partial class SettingViewModel
         }
         else
         {
-            FocalLengthLabelStr.Value = (string)this._stringDictionary["Alert_Error_ForculLength"]!;
+            FocalLengthLabelStr.Value = (string)this._stringDictionary["Alert_Error_FocalLength"]!;
         }
     }
 
@@ -162,7 +158,7 @@ public partial class SettingViewModel
     /// Discards whatever the user typed and reloads the last accepted focal length, clearing any
     /// error message left by a rejected entry.
     /// </summary>
-    public void InitForculLength()
+    public void InitFocalLength()
     {
         var instance = SingletonSettings.GetInstance();
 

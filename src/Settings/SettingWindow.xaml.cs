@@ -29,7 +29,7 @@ namespace EvmeVo.Settings
         private void FocalLength_Commit(object sender, RoutedEventArgs e)
         {
             if (e is KeyEventArgs key && key.Key != Key.Enter) return;
-            _viewModel.ChangeForculLengthCommand.Execute(null);
+            _viewModel.ChangeFocalLengthCommand.Execute(null);
         }
 
         private void UseLastCalibration_Changed(object sender, RoutedEventArgs e) =>

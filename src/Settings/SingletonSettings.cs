@@ -1,6 +1,7 @@
 using MaterialDesignThemes.Wpf;
 using System.Security.Permissions;
 using EvmeVo.Properties;
+using EvmeVo.Consts;
 
 namespace EvmeVo.Settings;
 
@@ -12,7 +13,7 @@ public sealed class SingletonSettings
     /// Neither GuideRate nor the two flags below are loaded or saved, so they reset to these values
     /// on every start.
     /// </summary>
-    public double GuideRate = 15.041;
+    public double GuideRate = Const.SIDEREAL_TRACKING_RATE;
     public double GuideThreshold = 1;
     public double BacklashCorrection = 0.8;
     public double SensitivityRA = 1.0;
