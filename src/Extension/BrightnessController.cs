@@ -14,13 +14,13 @@ namespace EvmeVo.Extension
         
         public BrightnessController()
         {
-            ManagementClass moniteeBrightness = new ManagementClass(@"root\wmi", "WmiMonitorBrightness", null);
+            ManagementClass monitorBrightness = new ManagementClass(@"root\wmi", "WmiMonitorBrightness", null);
 
             // Determines the current brightness level
             try {
                 // Only the first monitor's brightness is taken as the default. The loop breaks
                 // after one instance.
-                foreach (ManagementObject m in moniteeBrightness.GetInstances())
+                foreach (ManagementObject m in monitorBrightness.GetInstances())
                 {
                     DefaultLevel = int.Parse(m["CurrentBrightness"].ToString());
                     NowLevel = DefaultLevel;

@@ -20,15 +20,15 @@ namespace EvmeVo.Util
         /// <summary>
         /// イメージピクセルサイズと焦点距離から実際の撮像シーンの角度を取得する
         /// </summary>
-        /// <param name="foculLength">焦点距離（mm単位）</param>
+        /// <param name="focalLength">焦点距離（mm単位）</param>
         /// <param name="pixelSize">イメージセンシングの1ピクセルのサイズ（um単位）</param>
         /// <returns></returns>
-        public static double GetFOVpp(int foculLength, double pixelSize)
+        public static double GetFOVpp(int focalLength, double pixelSize)
         {
             // 206 approximates 206265 arcsec per radian scaled for micrometres over millimetres,
             // giving arcsec per pixel. For example, 3.76 um pixels at 400 mm give about 1.94. A
             // zero focal length divides by zero.
-            return (206 * pixelSize) / foculLength;
+            return (206 * pixelSize) / focalLength;
         }
 
         /// <summary>
@@ -179,8 +179,8 @@ namespace EvmeVo.Util
             // X++, Y++ 1象限
             if (originPoint.X >= 0 && originPoint.Y >= 0)
             {
-                Point2d islatePoint = new Point2d(trimRect.X + trimRect.Width, trimRect.Y);
-                if (islatePoint.X > imageWidth || islatePoint.Y < 0)
+                Point2d cornerPoint = new Point2d(trimRect.X + trimRect.Width, trimRect.Y);
+                if (cornerPoint.X > imageWidth || cornerPoint.Y < 0)
                 {
                     return true;
                 }
@@ -188,8 +188,8 @@ namespace EvmeVo.Util
             // X-- Y++ 2象限
             else if (originPoint.X <= 0 && originPoint.Y >= 0)
             {
-                Point2d islatePoint = new Point2d(trimRect.X, trimRect.Y);
-                if (islatePoint.X < 0 || islatePoint.Y < 0)
+                Point2d cornerPoint = new Point2d(trimRect.X, trimRect.Y);
+                if (cornerPoint.X < 0 || cornerPoint.Y < 0)
                 {
                     return true;
                 }
@@ -197,8 +197,8 @@ namespace EvmeVo.Util
             // X-- Y-- 3象限
             else if (originPoint.X <= 0 && originPoint.Y <= 0)
             {
-                Point2d islatePoint = new Point2d(trimRect.X, trimRect.Y + trimRect.Height);
-                if (islatePoint.X < 0 || islatePoint.Y > imageHeight)
+                Point2d cornerPoint = new Point2d(trimRect.X, trimRect.Y + trimRect.Height);
+                if (cornerPoint.X < 0 || cornerPoint.Y > imageHeight)
                 {
                     return true;
                 }
@@ -206,8 +206,8 @@ namespace EvmeVo.Util
             // X++ Y-- 4象限
             else if (originPoint.X >= 0 && originPoint.Y <= 0)
             {
-                Point2d islatePoint = new Point2d(trimRect.X + trimRect.Width, trimRect.Y + trimRect.Height);
-                if (islatePoint.X > imageWidth || islatePoint.Y > imageHeight)
+                Point2d cornerPoint = new Point2d(trimRect.X + trimRect.Width, trimRect.Y + trimRect.Height);
+                if (cornerPoint.X > imageWidth || cornerPoint.Y > imageHeight)
                 {
                     return true;
                 }

@@ -34,58 +34,55 @@ namespace EvmeVo.Util
             double TT = T * T;
             double TTT = TT * T;
 
-            double ksi = 0;
-            ksi = 2306.2181 * T;
-            ksi += 0.30188 * TT;
-            ksi += 0.017998 * TTT;
+            double zeta = 2306.2181 * T;
+            zeta += 0.30188 * TT;
+            zeta += 0.017998 * TTT;
 
-            double Z = 0;
-            Z = 2306.2181 * T;
+            double Z = 2306.2181 * T;
             Z += 1.09468 * TT;
             Z += 0.018203 * TTT;
 
-            double theata = 0;
-            theata = 2004.3109 * T;
-            theata -= 0.42665 * TT;
-            theata -= 0.0418330 * TTT;
+            double theta = 2004.3109 * T;
+            theta -= 0.42665 * TT;
+            theta -= 0.0418330 * TTT;
 
-            ksi = ksi / 180 / 3600 * Math.PI;
+            zeta = zeta / 180 / 3600 * Math.PI;
             Z = Z / 180 / 3600 * Math.PI;
-            theata = theata / 180 / 3600 * Math.PI;
+            theta = theta / 180 / 3600 * Math.PI;
 
             // Composes the three precession angles, ζ, θ and z, into one rotation.
-            DenseMatrix precessionMatrixAroundSpin = RotationMatrixZ(90 * DegToRad + Z) * RotationMatrixX(-theata) * RotationMatrixZ(-(90 * DegToRad - ksi));
+            DenseMatrix precessionMatrixAroundSpin = RotationMatrixZ(90 * DegToRad + Z) * RotationMatrixX(-theta) * RotationMatrixZ(-(90 * DegToRad - zeta));
 
             // 月の昇交点黄経(Ω)
-            double DDD = (125.044556 - 1934.136185278 * T + 0.0020756 * TT) % 360 * DegToRad;
+            double moonNodeLongitude = (125.044556 - 1934.136185278 * T + 0.0020756 * TT) % 360 * DegToRad;
             // 太陽の平均黄経(L)
-            double MMM = (280.4664556 + 36000.769750833 * T + 0.00303 * TT) % 360 * DegToRad;
+            double sunMeanLongitude = (280.4664556 + 36000.769750833 * T + 0.00303 * TT) % 360 * DegToRad;
             // 太陽の近日点黄経(Pi)
-            double PPP = (282.9373472 + 1.71945972 * T + 0.00045694 * TT) % 360 * DegToRad;
+            double sunPerihelionLongitude = (282.9373472 + 1.71945972 * T + 0.00045694 * TT) % 360 * DegToRad;
             // 月の平均黄経(L)
-            double LLL = (218.316644 + 481267.8812725 * T + 0.001466389 * TT) % 360 * DegToRad;
+            double moonMeanLongitude = (218.316644 + 481267.8812725 * T + 0.001466389 * TT) % 360 * DegToRad;
 
-            // The truncated nutation series gives nutation in longitude here, and iO is nutation
-            // in obliquity. Both are in arcseconds until they are converted below.
-            double I = (-17.1996 - 0.01742 * T) * Math.Sin(DDD)
-                + (-1.3187 - 0.00016 * T) * Math.Sin(2 * MMM)
-                + (0.2062 + 0.00002 * T) * Math.Sin(2 * DDD)
-                + (0.1426 - 0.00034 * T) * Math.Sin(MMM - PPP)
-                + (-0.2274 - 0.00002 * T) * Math.Sin(2 * LLL);
+            // The truncated nutation series gives the nutation in longitude and in obliquity. Both
+            // are in arcseconds until they are converted below.
+            double nutationLongitude = (-17.1996 - 0.01742 * T) * Math.Sin(moonNodeLongitude)
+                + (-1.3187 - 0.00016 * T) * Math.Sin(2 * sunMeanLongitude)
+                + (0.2062 + 0.00002 * T) * Math.Sin(2 * moonNodeLongitude)
+                + (0.1426 - 0.00034 * T) * Math.Sin(sunMeanLongitude - sunPerihelionLongitude)
+                + (-0.2274 - 0.00002 * T) * Math.Sin(2 * moonMeanLongitude);
 
-            double iO = (9.2025 + 0.00089 * T) * Math.Cos(DDD)
-                + (0.5736 - 0.00031 * T) * Math.Cos(2 * MMM);
+            double nutationObliquity = (9.2025 + 0.00089 * T) * Math.Cos(moonNodeLongitude)
+                + (0.5736 - 0.00031 * T) * Math.Cos(2 * sunMeanLongitude);
 
-            I = (I / 3600.0) / 180.0 * Math.PI;
-            iO = (iO / 3600.0) / 180.0 * Math.PI;
+            nutationLongitude = (nutationLongitude / 3600.0) / 180.0 * Math.PI;
+            nutationObliquity = (nutationObliquity / 3600.0) / 180.0 * Math.PI;
 
             // Mean obliquity of the ecliptic, in degrees, as a polynomial in T.
-            double eO = 23.439291 - 0.0130041 * T + 1.6388e-6 * TT + 0.000000503 * TTT;
-            eO = eO / 180.0 * Math.PI;
+            double meanObliquity = 23.439291 - 0.0130041 * T + 1.6388e-6 * TT + 0.000000503 * TTT;
+            meanObliquity = meanObliquity / 180.0 * Math.PI;
 
             // The order matters. Rotating into the ecliptic, applying nutation in longitude and
             // rotating back is done after precession.
-            return RotationMatrixX(iO + eO) * RotationMatrixZ(I) * RotationMatrixX(-eO) * precessionMatrixAroundSpin;
+            return RotationMatrixX(nutationObliquity + meanObliquity) * RotationMatrixZ(nutationLongitude) * RotationMatrixX(-meanObliquity) * precessionMatrixAroundSpin;
 
         }
 
@@ -146,7 +143,7 @@ namespace EvmeVo.Util
             int hour = now.Hour;
             int min = now.Minute;
             int sec = now.Second;
-            int msecuend = now.Millisecond;
+            int millisecond = now.Millisecond;
 
             // January and February count as months 13 and 14 of the previous year, as the
             // day-count formula requires.
@@ -166,7 +163,7 @@ namespace EvmeVo.Util
                 + (hour * 3600) * 1000
                 + (min * 60) * 1000
                 + (sec * 1000)
-                + msecuend;
+                + millisecond;
 
             return MJDmsec;
         }
@@ -174,7 +171,7 @@ namespace EvmeVo.Util
         public static double GetSiderealTime(long MJDmsec, double longitude)
         {
             // ミリ秒[msec]→秒[s]
-            double sec = (double)MJDmsec / 1000.0d;
+            double sec = MJDmsec / 1000.0d;
             // 秒[s]→日数[day]
             double day = sec / 24.0 / 60.0 / 60.0;
 
