@@ -24,16 +24,17 @@ namespace Autoguider.Tests
         }
 
         /// <summary>
-        /// A binary frame of the catalogue stars to magnitude 12 around (ra, dec), in the gnomonic
+        /// A binary frame of the catalogue stars to magnitude magLimit around (ra, dec), in the gnomonic
         /// projection of a 160 mm lens on 3.75 um pixels; each star a small filled disc.
         /// </summary>
-        private static Mat DrawSky(double ra, double dec)
+        private static Mat DrawSky(double ra, double dec, double magLimit = 12, int width = 1920, int height = 1080)
         {
-            var image = new Mat(1080, 1920, MatType.CV_8UC1, Scalar.Black);
+            var image = new Mat(height, width, MatType.CV_8UC1, Scalar.Black);
             double pixelRad = 3.75e-3 / 160;
             using var connection = new SqliteConnection("Filename=star.db");
             connection.Open();
-            using var command = new SqliteCommand("select ra2000, dec2000 from NorthPole where mag <= 12", connection);
+            using var command = new SqliteCommand("select ra2000, dec2000 from NorthPole where mag <= @magLimit", connection);
+            command.Parameters.AddWithValue("@magLimit", magLimit);
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
@@ -41,21 +42,24 @@ namespace Autoguider.Tests
                 double cos = Math.Sin(dec) * Math.Sin(sDec) + Math.Cos(dec) * Math.Cos(sDec) * Math.Cos(sRa - ra);
                 double x = Math.Cos(sDec) * Math.Sin(sRa - ra) / cos / pixelRad;
                 double y = (Math.Cos(dec) * Math.Sin(sDec) - Math.Sin(dec) * Math.Cos(sDec) * Math.Cos(sRa - ra)) / cos / pixelRad;
-                Cv2.Circle(image, new Point(960 + x, 540 - y), 3, Scalar.White, -1);
+                Cv2.Circle(image, new Point(width / 2 + x, height / 2 - y), 3, Scalar.White, -1);
             }
             return image;
         }
 
-        [Fact]
-        public void PlateSolveFindsThePointingOfAFrameNearThePole()
+        [Theory]
+        [InlineData(40, 89, 12, 1920, 1080)]
+        // A sparse frame of six stars, whose brightest have only four catalogue neighbours.
+        [InlineData(30, 89.6, 9.5, 1280, 960)]
+        public void PlateSolveFindsThePointingOfAFrameNearThePole(double ra, double dec, double magLimit, int width, int height)
         {
-            using var image = DrawSky(40 * Deg, 89 * Deg);
+            using var image = DrawSky(ra * Deg, dec * Deg, magLimit, width, height);
 
             var solved = new PlateSolve(160, 3.75).PolarPlateSolve(image, CancellationToken.None);
 
             Assert.False(solved.IsNaN());
-            Assert.InRange(Math.Abs(solved.RightAscension / Deg - 40) * Math.Cos(89 * Deg), 0, 0.03);
-            Assert.InRange(Math.Abs(solved.Declination / Deg - 89), 0, 0.03);
+            Assert.InRange(Math.Abs(solved.RightAscension / Deg - ra) * Math.Cos(dec * Deg), 0, 0.03);
+            Assert.InRange(Math.Abs(solved.Declination / Deg - dec), 0, 0.03);
         }
 
         [Fact]

@@ -315,11 +315,13 @@ namespace EvmeVo.PolarAlignment
 
         // Five neighbours are kept and every 3-of-5 subset forms a quad with the anchor. This
         // gives 10 quads per star, so an image quad can still match when a catalogue star is
-        // missing from the image. The sentinel behind them makes the count at least n + 1.
-        if (candidatePointList.Count > n)
+        // missing from the image. With only four real neighbours the sentinel is the fifth, and
+        // the quads that would take it are skipped, leaving the four quads of the real ones.
+        if (candidatePointList.Count >= n)
         {
           foreach (int[] quad in quads)
           {
+            if (quad.Contains(candidatePointList.Count - 1)) continue;
             // -1 stands for the anchor, so this enumerates the six corner pairs of the quad.
             IEnumerable<int[]> combi = new int[] { quad[0], quad[1], quad[2], -1 }.Enumerate(2);
             List<double> dists = new List<double>();
